@@ -289,7 +289,7 @@ namespace ValheimHolster
             {
                 foreach (HolsterJoint joint in Enum.GetValues(typeof(HolsterJoint)))
                 {
-                    if (joint == HolsterJoint.Auto)
+                    if (joint == HolsterJoint.None)
                     {
                         continue;
                     }
@@ -332,7 +332,7 @@ namespace ValheimHolster
             {
                 foreach (HolsterJoint joint in Enum.GetValues(typeof(HolsterJoint)))
                 {
-                    if (joint == HolsterJoint.Auto)
+                    if (joint == HolsterJoint.None)
                     {
                         continue;
                     }

@@ -106,7 +106,7 @@ namespace ValheimHolster
 
         // Lado do quadril deste item. Com os dois flags ligados, machados
         // vao a esquerda e todo o resto a direita. Senao o lado e fixo.
-        public static float HipSide(bool axe)
+        public static float HipSide(bool axe = false)
         {
             // With both flags on, an axe gives -1 and anything else gives 1. Otherwise the result
             // is always -1.

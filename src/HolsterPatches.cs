@@ -235,7 +235,7 @@ namespace ValheimHolster
             bool vanilla = __args != null && __args.Length > 2 && __args[2] is bool v ? v : true;
 
             HolsterJoint joint = ExtraHolster.VanillaOverride(__instance, vanilla);
-            if (joint != HolsterJoint.Vanilla)
+            if (joint != HolsterJoint.None)
             {
                 Transform parent = HolsterJoints.Resolve(__instance, joint);
                 if (parent != null)

@@ -637,39 +637,4 @@ namespace ValheimHolster {
     }
 
   }
-
-  /// <summary>
-  /// Tracks the inventory element (and its grid) under the pointer while its tooltip is shown.
-  /// </summary>
-  internal static class HoverTracker {
-    private static GameObject _source;
-
-    /// <summary>Grid of the element under the pointer (includes the player belt).</summary>
-    public static InventoryGrid Grid { get; private set; }
-    public static InventoryElement Element { get; private set; }
-
-    public static void Enter(GameObject tooltipGo) {
-      var el = tooltipGo.GetComponentInParent<InventoryElement>();
-      // Tooltips outside an inventory element are ignored.
-      if (el == null) return;
-      _source = tooltipGo;
-      Element = el;
-      Grid = el.GetComponentInParent<InventoryGrid>();
-    }
-
-    public static void Exit(GameObject tooltipGo) {
-      // An Exit from a different tooltip leaves the current hover alone, so overlapping enter/exit
-      // order is harmless.
-      if (tooltipGo != _source) return;
-      _source = null;
-      Element = null;
-      Grid = null;
-    }
-
-    /// <summary>True while hovering an active element inside an inventory grid.</summary>
-    public static bool IsValid => Grid != null && Element != null && Element.gameObject.activeInHierarchy;
-
-    public static string Describe() =>
-      $"grid={(Grid != null ? Grid.name : "null")} element={(Element != null ? Element.name : "null")}";
-  }
 }

@@ -50,6 +50,16 @@ internal static class MarkBadge
         }
     }
 
+    /// <summary>
+    /// Refreshes the player's grid at once, so a toggled mark shows before the next inventory
+    /// refresh.
+    /// </summary>
+    public static void Dirty()
+    {
+        InventoryGui gui = InventoryGui.instance;
+        if (gui != null) Refresh(gui.m_playerGrid);
+    }
+
     private static Transform Create(Transform parent)
     {
         // One sprite is built once and shared by every badge.

@@ -1,8 +1,193 @@
+using System.Collections.Generic;
 using HarmonyLib;
 using UnityEngine;
 
 namespace ValheimHolster
 {
+    // ============================================================
+    // Anchor motion: a weapon moving between hand and back glides there instead of popping
+    // between two fixed spots. The pose of the instance being replaced is recorded first, and
+    // the new instance tweens from there. Visual only.
+    //
+    // A pose stays claimable for a second. A hand instance with no pose to start from waits a
+    // moment for one; a weapon with nothing to glide from pops in.
+    // ============================================================
+    internal static class Motion
+    {
+        /// <summary>
+        /// Records older than this are pruned and can no longer be taken.
+        /// </summary>
+        private const float Window = 1f;
+
+        internal static bool On { get { return HolsterConfig.Enabled.Value && HolsterConfig.SmoothMotion.Value; } }
+        /// <summary>
+        /// The 0.05 s floor keeps the tween step positive when the config is zero or negative.
+        /// </summary>
+        internal static float Duration { get { return Mathf.Max(0.05f, HolsterConfig.MotionDuration.Value); } }
+
+        internal class Record
+        {
+            public int Hash;
+            public Kind Kind;
+            public Vector3 LocalPos;
+            public Quaternion LocalRot;
+            public float Time;
+            public bool Claimed;
+        }
+
+        internal enum Kind { Hand, Body }
+
+        /// <summary>
+        /// Keyed by VisEquipment instance ID, one record list per character.
+        /// </summary>
+        private static readonly Dictionary<int, List<Record>> _records = new Dictionary<int, List<Record>>();
+        private static readonly List<int> _dead = new List<int>();
+
+        // --- records ---
+
+        internal static void Remember(VisEquipment vis, int hash, Kind kind, Transform t)
+        {
+            // Hash 0 is never recorded.
+            if (vis == null || t == null || hash == 0) return;
+            List<Record> list = Get(vis);
+            Prune(list);
+            Transform holder = vis.transform;
+            list.Add(new Record
+            {
+                Hash = hash, Kind = kind,
+                LocalPos = holder.InverseTransformPoint(t.position),
+                LocalRot = Quaternion.Inverse(holder.rotation) * t.rotation,
+                Time = Time.time
+            });
+        }
+
+        internal static Record Take(VisEquipment vis, int hash, Kind kind)
+        {
+            List<Record> list = Get(vis);
+            Prune(list);
+            // Searching newest first takes the latest unclaimed pose, and each record can be claimed
+            // only once.
+            for (int i = list.Count - 1; i >= 0; i--)
+            {
+                Record r = list[i];
+                if (r.Hash == hash && r.Kind == kind && !r.Claimed) { r.Claimed = true; return r; }
+            }
+            return null;
+        }
+
+        // Whether a pose of this kind was left for the hash within the last seconds.
+        internal static bool Recent(VisEquipment vis, int hash, Kind kind, float seconds)
+        {
+            // This does no pruning and checks the age against seconds directly.
+            List<Record> list = Get(vis);
+            for (int i = list.Count - 1; i >= 0; i--)
+            {
+                Record r = list[i];
+                if (r.Hash == hash && r.Kind == kind && Time.time - r.Time <= seconds) return true;
+            }
+            return false;
+        }
+
+        // Whether the newest hand pose for the hash has been taken by a new instance.
+        internal static bool Claimed(VisEquipment vis, int hash)
+        {
+            List<Record> list;
+            // Only the newest hand record counts. An older claimed one does not.
+            if (!_records.TryGetValue(vis.GetInstanceID(), out list)) return false;
+            for (int i = list.Count - 1; i >= 0; i--)
+                if (list[i].Hash == hash && list[i].Kind == Kind.Hand) return list[i].Claimed;
+            return false;
+        }
+
+        private static List<Record> Get(VisEquipment vis)
+        {
+            int key = vis.GetInstanceID();
+            List<Record> list;
+            if (!_records.TryGetValue(key, out list))
+            {
+                // Past 64 characters, lists emptied by pruning are dropped, so characters that are
+                // gone don't pile up.
+                if (_records.Count > 64) Cleanup();
+                list = new List<Record>();
+                _records[key] = list;
+            }
+            return list;
+        }
+
+        private static void Prune(List<Record> list)
+        {
+            float now = Time.time;
+            list.RemoveAll(r => now - r.Time > Window);
+        }
+
+        private static void Cleanup()
+        {
+            _dead.Clear();
+            foreach (KeyValuePair<int, List<Record>> kv in _records)
+            {
+                Prune(kv.Value);
+                if (kv.Value.Count == 0) _dead.Add(kv.Key);
+            }
+            // Removal happens in a second pass because the dictionary can't change while it is being
+            // enumerated.
+            foreach (int key in _dead) _records.Remove(key);
+        }
+
+        /// <summary>
+        /// Smoothstep maps 0 to 0, 0.5 to 0.5 and 1 to 1, with zero slope at both ends.
+        /// </summary>
+        internal static float EaseInOut(float t) { return t * t * (3f - 2f * t); }
+
+        // --- ghost ---
+
+        // The departing weapon, copied under the hand it left and shrunk to nothing. The
+        // game destroys its instance at once, so its meshes are copied.
+        internal static void SpawnGhost(VisEquipment vis, GameObject source, int hash, Transform hand)
+        {
+            if (source == null || hand == null) return;
+            GameObject ghost = new GameObject("ValheimHolster_Ghost");
+            ghost.transform.SetParent(hand, false);
+            // The world pose is set after parenting, so the ghost starts exactly where the source
+            // stood.
+            ghost.transform.position = source.transform.position;
+            ghost.transform.rotation = source.transform.rotation;
+            ghost.transform.localScale = Vector3.one;
+
+            int parts = 0;
+            MeshFilter[] filters = source.GetComponentsInChildren<MeshFilter>();
+            for (int i = 0; i < filters.Length; i++)
+            {
+                MeshFilter f = filters[i];
+                MeshRenderer r = f.GetComponent<MeshRenderer>();
+                // Disabled renderers and empty filters are skipped, so hidden parts don't appear on
+                // the ghost.
+                if (r == null || !r.enabled || f.sharedMesh == null) continue;
+
+                GameObject part = new GameObject("part");
+                part.transform.SetParent(ghost.transform, false);
+                part.transform.position = f.transform.position;
+                part.transform.rotation = f.transform.rotation;
+                // This keeps the part's world scale. A source at world scale 2 under a ghost at 0.5
+                // gets local scale 4.
+                part.transform.localScale = Divide(f.transform.lossyScale, ghost.transform.lossyScale);
+                part.AddComponent<MeshFilter>().sharedMesh = f.sharedMesh;
+                MeshRenderer mr = part.AddComponent<MeshRenderer>();
+                mr.sharedMaterials = r.sharedMaterials;
+                mr.shadowCastingMode = r.shadowCastingMode;
+                parts++;
+            }
+            if (parts == 0) { Object.Destroy(ghost); return; }
+            MotionGhost mg = ghost.AddComponent<MotionGhost>();
+            mg.Vis = vis; mg.Hash = hash;
+        }
+
+        private static Vector3 Divide(Vector3 a, Vector3 b)
+        {
+            // A zero component is left undivided to avoid infinities.
+            return new Vector3(b.x != 0f ? a.x / b.x : a.x, b.y != 0f ? a.y / b.y : a.y, b.z != 0f ? a.z / b.z : a.z);
+        }
+    }
+
     /// <summary>
     /// Moves a freshly attached item model from the pose a previous model of the same item was
     /// recorded in to the pose it was given. With no recorded pose it grows in by scale instead.
@@ -43,8 +228,9 @@ namespace ValheimHolster
             // dropped.
             if (_created >= 0f && Time.time - _created > 0.5f) { enabled = false; return; }
 
-            // Only Body reads Body records. Every other kind reads Hand records.
-            _from = Motion.Take(_vis, Hash, Kind == Motion.Kind.Body ? Motion.Kind.Body : Motion.Kind.Hand);
+            // A body item reads the Hand record its hand model left, and a hand item the Body
+            // record of its back model. Taking a Hand record also ends the hand's ghost.
+            _from = Motion.Take(_vis, Hash, Kind == Motion.Kind.Body ? Motion.Kind.Hand : Motion.Kind.Body);
             if (_from == null)
             {
                 // A body item with no record to take, but a Body entry within 0.6 s, is left in
@@ -53,15 +239,15 @@ namespace ValheimHolster
                 {
                     enabled = false; return;
                 }
-                if (Kind == Motion.Kind.Body)
+                if (Kind == Motion.Kind.Hand)
                 {
-                    // Body items wait up to 0.15 s for a record that may be stored after this
+                    // Hand items wait up to 0.15 s for a Body record that may be stored after this
                     // Start. They are kept at 1% scale meanwhile rather than zero.
                     _waiting = true;
                     transform.localScale = _toScale * 0.01f;
                     return;
                 }
-                // Hand items with no source pose grow in by scale instead of travelling.
+                // Body items with no source pose grow in by scale instead of travelling.
                 _pop = true;
             }
             _started = true;

@@ -96,7 +96,7 @@ namespace ValheimHolster
         private void OnDestroy()
         {
             // Removes every patch made under this Harmony id.
-            _harmony?.UnpatchSelf();
+            _harmony?.UnpatchAll(ModGuid);
         }
     }
 }

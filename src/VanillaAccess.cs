@@ -134,11 +134,20 @@ namespace ValheimHolster
                 // The vis == null test uses Unity's overload and skips destroyed components that
                 // are still listed.
                 if (!(u is global::VisEquipment vis) || vis == null) continue;
-                // Zero stops matching the stored item hash, so the next update re-attaches the
-                // item.
-                _currentLeftBackHash(vis) = 0;
-                _currentRightBackHash(vis) = 0;
+                RefreshOne(vis);
             }
+        }
+
+        /// <summary>
+        /// The same for one character: its back items are re-attached on its next update.
+        /// </summary>
+        public static void RefreshOne(global::VisEquipment vis)
+        {
+            if (_currentLeftBackHash == null || _currentRightBackHash == null || vis == null) return;
+            // Zero stops matching the stored item hash, so the next update re-attaches the
+            // item.
+            _currentLeftBackHash(vis) = 0;
+            _currentRightBackHash(vis) = 0;
         }
 
         public static void ShowHandItems(Humanoid h)
