@@ -73,7 +73,6 @@ public class ItemDrop : MonoBehaviour
         public class SharedData
         {
             public string m_name = "";
-            public string m_description = "";
             public ItemType m_itemType = ItemType.Material;
             // Where the item is carried when it is not the type's usual place (None: by m_itemType).
             public ItemType m_attachOverride = ItemType.None;
@@ -85,7 +84,6 @@ public class ItemDrop : MonoBehaviour
             public float m_blockPower;
             public float m_blockPowerPerLevel;
             public int m_maxStackSize = 1;
-            public int m_maxQuality = 4;
             public Sprite[] m_icons = new Sprite[0];
         }
 
@@ -117,7 +115,6 @@ public class ItemDrop : MonoBehaviour
             SharedData s = item.m_shared;
             StringBuilder sb = new StringBuilder();
             sb.Append(s.m_name);
-            if (s.m_description.Length > 0) sb.Append('\n').Append(s.m_description);
             sb.Append("\n$item_type: ").Append(s.m_itemType);
             if (s.m_skillType != Skills.SkillType.None) sb.Append("\n$item_skilltype: ").Append(s.m_skillType);
             sb.Append("\n$item_quality: ").Append(qualityLevel);

@@ -141,8 +141,8 @@ public static class GameWorld
         vis.m_leftHand = Child("LeftHand_Attach", leftHand, 0f, -0.08f, 0.02f, 90f, 0f, 0f);
         vis.m_backMelee = Child("BackOneHanded_Attach", chest, 0.15f, 0.15f, -0.15f, 0f, 0f, 150f);
         vis.m_backTwohandedMelee = Child("BackTwoHanded_Attach", chest, 0.12f, 0.18f, -0.17f, 0f, 0f, 150f);
-        vis.m_backBow = Child("BackBow_Attach", chest, -0.15f, 0.15f, -0.14f, 0f, 0f, -150f);
-        vis.m_backAtgeir = Child("BackAtgeir_Attach", chest, 0.12f, -0.3f, -0.16f, 0f, 0f, 20f);
+        vis.m_backBow = Child("BackBow_Attach", chest, 0f, 0.05f, -0.14f, 0f, 0f, -145f);
+        vis.m_backAtgeir = Child("BackAtgeir_Attach", chest, 0.1f, -0.1f, -0.16f, 0f, 0f, 20f);
         vis.m_backShield = Child("BackShield_Attach", chest, 0f, -0.05f, -0.2f, 0f, 180f, 0f);
         vis.m_backTool = Child("BackTool_Attach", hips, 0.2f, -0.02f, 0f, 0f, 0f, 180f);
 
@@ -296,7 +296,7 @@ public static class GameWorld
             case ItemDrop.ItemData.ItemType.TwoHandedWeaponLeft:
                 switch (skill)
                 {
-                    case Skills.SkillType.Polearms: size = new Vector3(0.15f, 2.2f, 0.03f); below = 0.6f; break;
+                    case Skills.SkillType.Polearms: size = new Vector3(0.15f, 2f, 0.03f); below = 0.9f; break;
                     case Skills.SkillType.Axes: size = new Vector3(0.3f, 1.3f, 0.04f); below = 0.3f; break;
                     case Skills.SkillType.Clubs: size = new Vector3(0.22f, 1.3f, 0.22f); below = 0.3f; break;
                     case Skills.SkillType.ElementalMagic:

@@ -218,7 +218,7 @@ public class HostSession
 
     private static string Tooltip(ItemDrop.ItemData item)
     {
-        return ItemDrop.ItemData.GetTooltip(item, item.m_quality, false);
+        return Localization.instance.Localize(ItemDrop.ItemData.GetTooltip(item, item.m_quality, false));
     }
 
     // As a configuration manager does: the entry is found in the plug-in's config and given the text value.
