@@ -51,7 +51,8 @@ namespace ValheimHolster.Tests
             Run("config 2 - Body|Smooth motion|true", "config 1 - General|Language|English");
             if (Player.m_localPlayer != null) UnityEngine.Object.Destroy(Player.m_localPlayer.gameObject);
             GameWorld.SpawnLocalPlayer();
-            Run("frames 2");
+            // A character younger than a second doesn't animate its weapons.
+            Run("wait 1.2");
         }
 
         /// <summary>The active model of an item under the local player's body, or null.</summary>
@@ -61,9 +62,12 @@ namespace ValheimHolster.Tests
                 .FirstOrDefault(t => t.name == item && t.gameObject.activeInHierarchy);
         }
 
-        public static Transform Bone(string name)
+        /// <summary>Items put into the inventory and marked with the mark key (H).</summary>
+        public static void Marked(params string[] items)
         {
-            return Player.m_localPlayer.GetComponentsInChildren<Transform>(true).First(t => t.name == name);
+            Run("inventory open");
+            foreach (string item in items) Run("hover " + item.Split(' ')[0], "tap H");
+            Run("inventory close");
         }
     }
 }
