@@ -37,8 +37,16 @@ namespace ValheimHolster.Tests
             Assert.Equal(1f, pointer.GetPixel(32, 60).a);
             Assert.Equal(0f, pointer.GetPixel(4, 4).a);
 
+            // Two slots forward by mouse, one back by the scroll wheel: the mouse doesn't turn the
+            // body, and the scroll doesn't zoom the camera.
+            Game.Run("mouse 120 0", "scroll 1", "frames 1", "wait 0.3");
+            string spun = Game.Run("show");
+            Assert.Contains("ValheimHolster_Wheel: AxeBronze", spun);
+            Assert.Contains("camera: distance=4.000", spun);
+            Assert.Equal(Quaternion.identity, Player.m_localPlayer.transform.rotation);
+
             Game.Run("release R", "wait 0.5");
-            Assert.Contains("hands: right=SwordIron", Game.Run("show"));
+            Assert.Contains("hands: right=AxeBronze", Game.Run("show"));
         }
 
         [Fact]
