@@ -322,7 +322,8 @@ namespace ValheimHolster
         }
 
         /// <summary>
-        /// A destroyed body model leaves its pose as a Body record for the next model of this hash.
+        /// A destroyed body model leaves its pose as a Body record, which the hand model of this hash
+        /// that replaces it slides from.
         /// Finish runs first so a half-moved or 1%-scaled object is never recorded.
         /// </summary>
         private void OnDestroy()
