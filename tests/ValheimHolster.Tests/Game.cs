@@ -30,6 +30,7 @@ namespace ValheimHolster.Tests
             try { Session = HostSession.Start(Folder); }
             finally { System.Console.SetOut(stdout); }
             StartLog = log.ToString();
+            AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(Folder, true); } catch (IOException) { } };
         }
 
         /// <summary>Runs script lines; a failing line fails the test. Returns what they printed.</summary>
