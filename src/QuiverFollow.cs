@@ -179,7 +179,10 @@ namespace ValheimHolster
             _lastPos = pos;
 
             if (_pending.Count == 0)
+            {
+                _calmFor = 0f;
                 return;
+            }
 
             // Só mede com o personagem parado e fora de ataque, bloqueio, agachamento, nado,
             // cama, assento ou gesto.

@@ -23,7 +23,7 @@ namespace ValheimHolster.Tests
         static Game()
         {
             Directory.CreateDirectory(Path.GetDirectoryName(ConfigFile));
-            File.WriteAllText(ConfigFile, "[2 - Corpo]\nDuracao da animacao = 0.5\n");
+            File.WriteAllText(ConfigFile, "[2 - Corpo]\nDuracao da animacao = 0.35\n");
             TextWriter stdout = System.Console.Out;
             var log = new StringWriter();
             System.Console.SetOut(log);

@@ -27,18 +27,22 @@ namespace ValheimHolster.Tests
         public void StowedWeaponSlidesFromHandToHipAndBack()
         {
             Game.NewPlayer();
-            Game.Run("item SwordIron OneHandedWeapon Swords");
-            Game.Marked("SwordIron");
-            Game.Run("equip SwordIron", "wait 1");
+            Game.Run("item SwordIron OneHandedWeapon Swords", "item AxeBronze OneHandedWeapon Axes", "equip SwordIron");
+            // The marked axe already hangs on the right hip when the sword is stowed the first time.
+            Game.Marked("SwordIron", "AxeBronze");
+            Game.Run("wait 1");
             Vector3 hand = Game.Model("SwordIron").position;
 
-            // A double tap of the hide key empties the hands: the marked sword goes to the hip.
+            // A double tap of the hide key empties the hands: the marked sword slides to the hip
+            // over Motion duration (0.35 s in the tests' config, 21 frames).
             Game.Run("tap R", "frames 3", "tap R");
-            List<Vector3> stowing = Track(16);
-            Vector3 hip = stowing[stowing.Count - 1];
+            List<Vector3> stowing = Track(8);
+            Game.Run("wait 1");
+            Vector3 hip = Game.Model("SwordIron").position;
             Assert.Equal("ValheimHolster_HipLeft", Game.Model("SwordIron").parent.name);
             Assert.True((hand - hip).magnitude > 0.2f);
-            Assert.Contains(stowing, p => Between(p, hand, hip));
+            Assert.All(stowing.GetRange(2, 4), p => Assert.True(Between(p, hand, hip), p.ToString()));
+            Assert.Equal(hip, stowing[7]);
             // The hand's ghost was claimed by the sliding model.
             Assert.Null(Game.Model("ValheimHolster_Ghost"));
 

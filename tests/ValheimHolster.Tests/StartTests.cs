@@ -15,7 +15,7 @@ namespace ValheimHolster.Tests
             foreach (string section in new[] { "[1 - General]", "[2 - Body]", "[3 - Hide key (R)]", "[4 - Hip]", "[5 - Shield]" })
                 Assert.Contains(section, cfg);
             // The old Portuguese key took its new name, and only the new name stays in the file.
-            Assert.Contains("Motion duration = 0.5", cfg);
+            Assert.Contains("Motion duration = 0.35", cfg);
             Assert.DoesNotContain("Duracao da animacao", cfg);
             Assert.DoesNotContain("[2 - Corpo]", cfg);
 
