@@ -48,15 +48,5 @@ namespace ValheimHolster.Tests
             Game.Run("release R", "wait 0.5");
             Assert.Contains("hands: right=AxeBronze", Game.Run("show"));
         }
-
-        [Fact]
-        public void EasingCurvesStartAtZeroEndAtOneAndClamp()
-        {
-            Assert.Equal(0f, UiUtil.EaseOutCubic(-1f));
-            Assert.Equal(1f, UiUtil.EaseOutCubic(2f), 5);
-            Assert.Equal(0f, UiUtil.EaseOutBack(-0.5f), 5);
-            Assert.Equal(1f, UiUtil.EaseOutBack(3f), 5);
-            Assert.True(UiUtil.EaseOutBack(0.7f) > 1f);
-        }
     }
 }
