@@ -80,12 +80,6 @@ namespace BepInEx.Configuration
             + " to " + TomlTypeConverter.ConvertToString(_max, typeof(T));
     }
 
-    public sealed class SettingChangedEventArgs : EventArgs
-    {
-        public SettingChangedEventArgs(ConfigEntryBase changedSetting) { ChangedSetting = changedSetting; }
-        public ConfigEntryBase ChangedSetting { get; }
-    }
-
     /// <summary>One bound setting, whatever its type.</summary>
     public abstract class ConfigEntryBase
     {
@@ -191,8 +185,6 @@ namespace BepInEx.Configuration
         public string ConfigFilePath { get; }
         /// <summary>When on (the default), every Bind and every changed value rewrites the file.</summary>
         public bool SaveOnConfigSet { get; set; } = true;
-        /// <summary>Raised after any entry of this file changed.</summary>
-        public event EventHandler<SettingChangedEventArgs> SettingChanged;
 
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
         {
@@ -286,14 +278,6 @@ namespace BepInEx.Configuration
         {
             if (SaveOnConfigSet) Save();
             changed.RaiseSettingChanged(sender);
-            var handlers = SettingChanged;
-            if (handlers == null) return;
-            var args = new SettingChangedEventArgs(changed);
-            foreach (EventHandler<SettingChangedEventArgs> h in handlers.GetInvocationList())
-            {
-                try { h(sender, args); }
-                catch (Exception e) { Log.LogError(e); }
-            }
         }
     }
 

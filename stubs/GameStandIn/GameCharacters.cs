@@ -1,24 +1,16 @@
 // Stand-in for the game's characters: Character (state and poses), Humanoid (hands, hidden items, equipping),
 // Player (the local player's input: hide key, controls, mouse look, running, and a small minor-action queue that
-// reloads weapons) and ZSyncAnimation (animation triggers, recorded only).
+// reloads weapons) and ZSyncAnimation (animation triggers, ignored).
 using System.Collections.Generic;
 using UnityEngine;
 
 public class ZSyncAnimation : MonoBehaviour
 {
-    private string m_lastTrigger = "";
-    private float m_lastTriggerTime = -1f;
-
-    public void SetTrigger(string name)
-    {
-        m_lastTrigger = name;
-        m_lastTriggerTime = Time.time;
-    }
+    public void SetTrigger(string name) { }
 }
 
 public class Character : MonoBehaviour
 {
-    protected ZNetView m_nview;
     protected ZSyncAnimation m_zanim;
 
     // Stand-in only: the pose the world gives this character (GameWorld.SetPose):
@@ -33,7 +25,6 @@ public class Character : MonoBehaviour
 
     protected virtual void Awake()
     {
-        m_nview = GetComponent<ZNetView>();
         m_zanim = GetComponent<ZSyncAnimation>();
     }
 

@@ -32,7 +32,7 @@ public static class GameWorld
     }
 
     // Options: ammo=TYPE (ammo type of a bow or of ammunition), reload=1, block=POWER, durability=VALUE,
-    // quality=N, variant=N, stack=N, mesh=tilted|crooked (a model not lined up with its axes),
+    // quality=N, variant=N, stack=N, mesh=crooked (a model not lined up with its axes),
     // attach=ITEMTYPE (carried like another type, e.g. Shield). The first item of a name fixes the shared data.
     public static ItemDrop.ItemData AddItem(Player player, string name, ItemDrop.ItemData.ItemType type,
         Skills.SkillType skill, IDictionary<string, string> options)
@@ -255,11 +255,7 @@ public static class GameWorld
         ModelSize(type, skill, out Vector3 size, out float below);
         Transform attach = Child("attach", prefab.transform, 0f, 0f, 0f);
         GameObject model = attach.gameObject;
-        switch (Option(options, "mesh"))
-        {
-            case "tilted": model = Child("mesh", attach, 0f, 0f, 0f, 0f, 0f, 25f).gameObject; break;
-            case "crooked": model = Child("mesh", attach, 0.05f, 0.02f, 0f, 20f, 0f, 30f).gameObject; break;
-        }
+        if (Option(options, "mesh") == "crooked") model = Child("mesh", attach, 0.05f, 0.02f, 0f, 20f, 0f, 30f).gameObject;
         AddBox(model, name, size, below);
 
         if (type == ItemDrop.ItemData.ItemType.Ammo)

@@ -62,11 +62,6 @@ namespace UnityEngine
             _destroyQueue.Add(obj);
         }
 
-        public static void DestroyImmediate(Object obj)
-        {
-            if (Alive(obj)) obj.DestroyNow();
-        }
-
         /// <summary>No scenes are loaded in the stand-in, so nothing is ever unloaded.</summary>
         public static void DontDestroyOnLoad(Object target) { }
 
@@ -99,19 +94,15 @@ namespace UnityEngine
             return copy;
         }
 
-        public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, false);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, parent, false);
-        public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object =>
-            (T)Clone(original, parent, instantiateInWorldSpace);
+        public static T Instantiate<T>(T original) where T : Object => (T)Clone(original);
 
         /// <summary>
         /// A GameObject (or a component's GameObject) is copied with its whole hierarchy: the
         /// components' fields are copied by reflection, references into the copied hierarchy
-        /// pointing to the copies, then Awake/OnEnable run on the active copies. With a parent
-        /// the copy keeps the original's local pose (or its world pose in world space); without
-        /// one it takes the original's world pose.
+        /// pointing to the copies, then Awake/OnEnable run on the active copies. The copy has no
+        /// parent and takes the original's world pose.
         /// </summary>
-        private static Object Clone(Object original, Transform parent, bool worldSpace)
+        private static Object Clone(Object original)
         {
             if (!Alive(original)) throw new ArgumentException("The Object you want to instantiate is null.");
             GameObject source = original as GameObject ?? (original as Component)?.gameObject;
@@ -126,12 +117,8 @@ namespace UnityEngine
             GameObject copy = GameObject.CloneHierarchy(source, map);
             copy.name = source.name + "(Clone)";
             Transform t = copy.transform, st = source.transform;
-            if ((object)parent == null || worldSpace)
-            {
-                t._localPosition = st.position;
-                t._localRotation = st.rotation;
-            }
-            if ((object)parent != null) t.SetParent(parent, worldSpace);
+            t._localPosition = st.position;
+            t._localRotation = st.rotation;
             if (copy.activeInHierarchy) copy.ActivationChanged(true);
             return map[original];
         }
@@ -178,7 +165,6 @@ namespace UnityEngine
         public override string name { get => _go != null ? _go.name : ""; set { if (_go != null) _go.name = value; } }
 
         public T GetComponent<T>() => _go.GetComponent<T>();
-        public Component GetComponent(Type type) => _go.GetComponent(type);
         public T[] GetComponents<T>() => _go.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => _go.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => _go.GetComponentsInChildren<T>(includeInactive);

@@ -18,12 +18,9 @@ namespace UnityEngine
         /// <summary>Button 0 is KeyCode.Mouse0, 1 Mouse1, up to 6.</summary>
         public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
 
         /// <summary>The wheel movement of this frame in y (AddScroll); cleared after each frame.</summary>
         public static Vector2 mouseScrollDelta { get; private set; }
-        /// <summary>Settable by the host.</summary>
-        public static Vector3 mousePosition { get; set; }
 
         /// <summary>Host-facing: the mouse movement of the next frame; cleared after each frame.</summary>
         public static Vector2 mouseDelta { get; set; }

@@ -112,13 +112,6 @@ namespace UnityEngine
             return default;
         }
 
-        public Component GetComponent(Type type)
-        {
-            foreach (Component c in _components)
-                if (type.IsInstanceOfType(c)) return c;
-            return null;
-        }
-
         public T[] GetComponents<T>() => _components.OfType<T>().ToArray();
 
         /// <summary>Depth first, this object included; inactive objects count only with includeInactive.</summary>
@@ -212,7 +205,7 @@ namespace UnityEngine
         public Vector3 localPosition { get => _localPosition; set => _localPosition = value; }
         public Quaternion localRotation { get => _localRotation; set => _localRotation = Quaternion.Normalize(value); }
         public Vector3 localScale { get => _localScale; set => _localScale = value; }
-        public Vector3 localEulerAngles { get => _localRotation.eulerAngles; set => _localRotation = Quaternion.Euler(value); }
+        public Vector3 localEulerAngles => _localRotation.eulerAngles;
 
         public Vector3 position
         {
@@ -226,7 +219,7 @@ namespace UnityEngine
             set => localRotation = (object)_parent == null ? value : Quaternion.Inverse(_parent.rotation) * value;
         }
 
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
+        public Vector3 eulerAngles => rotation.eulerAngles;
 
         /// <summary>The world scale along the object's own axes (exact unless a parent skews it).</summary>
         public Vector3 lossyScale
@@ -285,7 +278,7 @@ namespace UnityEngine
         public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
         public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
 
-        public Transform parent { get => _parent; set => SetParent(value, true); }
+        public Transform parent => _parent;
 
         public Transform root
         {
@@ -318,8 +311,6 @@ namespace UnityEngine
             _parent._children.Remove(this);
             _parent._children.Add(this);
         }
-
-        public void SetParent(Transform p) => SetParent(p, true);
 
         /// <summary>
         /// With worldPositionStays the world position, rotation and (as far as it can) scale are

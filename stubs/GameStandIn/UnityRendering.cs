@@ -20,7 +20,7 @@ namespace UnityEngine
         public Mesh() { }
 
         /// <summary>A copy each time, as in Unity.</summary>
-        public Vector3[] vertices { get => (Vector3[])_vertices.Clone(); set => _vertices = (Vector3[])(value ?? new Vector3[0]).Clone(); }
+        public Vector3[] vertices => (Vector3[])_vertices.Clone();
         public Bounds bounds { get; set; }
 
         public void SetVertices(List<Vector3> inVertices) => _vertices = inVertices.ToArray();
@@ -56,34 +56,13 @@ namespace UnityEngine
 
     public sealed class MeshFilter : Component
     {
-        private Mesh _sharedMesh;
-        [NonSerialized] private bool _ownMesh;
-
-        public Mesh sharedMesh { get => _sharedMesh; set { _sharedMesh = value; _ownMesh = false; } }
-
-        /// <summary>On first use, a copy of the shared mesh that only this filter uses.</summary>
-        public Mesh mesh
-        {
-            get
-            {
-                if (!_ownMesh && _sharedMesh != null)
-                {
-                    string n = _sharedMesh.name;
-                    _sharedMesh = Instantiate(_sharedMesh);
-                    _sharedMesh.name = n + " Instance";
-                }
-                _ownMesh = true;
-                return _sharedMesh;
-            }
-            set { _sharedMesh = value; _ownMesh = true; }
-        }
+        public Mesh sharedMesh { get; set; }
     }
 
     public class Renderer : Component
     {
         private bool _enabled = true;
         private Material[] _materials = new Material[0];
-        [NonSerialized] private bool _ownMaterials;
 
         public bool enabled { get => _enabled; set => _enabled = value; }
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
@@ -102,28 +81,7 @@ namespace UnityEngine
         public Material[] sharedMaterials
         {
             get => (Material[])_materials.Clone();
-            set { _materials = (Material[])(value ?? new Material[0]).Clone(); _ownMaterials = false; }
-        }
-
-        /// <summary>On first use, copies of the shared materials that only this renderer uses.</summary>
-        public Material[] materials
-        {
-            get
-            {
-                if (!_ownMaterials)
-                {
-                    _materials = Array.ConvertAll(_materials, m => m != null ? Instantiate(m) : null);
-                    _ownMaterials = true;
-                }
-                return (Material[])_materials.Clone();
-            }
-            set { _materials = (Material[])(value ?? new Material[0]).Clone(); _ownMaterials = true; }
-        }
-
-        public Material material
-        {
-            get { Material[] m = materials; return m.Length > 0 ? m[0] : null; }
-            set { sharedMaterial = value; _ownMaterials = true; }
+            set => _materials = (Material[])(value ?? new Material[0]).Clone();
         }
 
         /// <summary>The world-space box around the mesh's bounds (zero size at the position without a mesh).</summary>
@@ -172,12 +130,6 @@ namespace UnityEngine
     {
         public float screenRelativeTransitionHeight;
         public Renderer[] renderers;
-
-        public LOD(float screenRelativeTransitionHeight, Renderer[] renderers)
-        {
-            this.screenRelativeTransitionHeight = screenRelativeTransitionHeight;
-            this.renderers = renderers;
-        }
     }
 
     public sealed class LODGroup : Component
@@ -185,7 +137,6 @@ namespace UnityEngine
         private LOD[] _lods = new LOD[0];
 
         public LOD[] GetLODs() => (LOD[])_lods.Clone();
-        public void SetLODs(LOD[] lods) => _lods = (LOD[])lods.Clone();
     }
 
     /// <summary>Only the shaders listed here exist; each knows its properties and their defaults.</summary>
@@ -226,7 +177,6 @@ namespace UnityEngine
         }
 
         public Shader shader { get; set; }
-        public Color color { get => _values.TryGetValue("_Color", out object v) && v is Color c ? c : default; set => SetColor("_Color", value); }
 
         public bool HasProperty(string name) => shader != null && shader.Defaults.ContainsKey(name);
 
@@ -263,11 +213,8 @@ namespace UnityEngine
         {
             this.width = width;
             this.height = height;
-            format = textureFormat;
             _pixels = new Color[width * height];
         }
-
-        public TextureFormat format { get; }
 
         public void SetPixel(int x, int y, Color color)
         {
@@ -311,18 +258,13 @@ namespace UnityEngine
 
     public sealed class Sprite : Object
     {
-        private Vector2 _pivot;
-
         private Sprite() { }
 
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
-        /// <summary>In pixels from the rect's corner, as in Unity.</summary>
-        public Vector2 pivot => new Vector2(_pivot.x * rect.width, _pivot.y * rect.height);
-        public float pixelsPerUnit { get; private set; }
 
-        /// <summary>pivot is given normalized (0..1 over the rect).</summary>
+        /// <summary>The pivot and pixelsPerUnit are not kept.</summary>
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f) =>
-            new Sprite { texture = texture, rect = rect, _pivot = pivot, pixelsPerUnit = pixelsPerUnit };
+            new Sprite { texture = texture, rect = rect };
     }
 }
