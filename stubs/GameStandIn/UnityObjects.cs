@@ -205,7 +205,6 @@ namespace UnityEngine
         public Vector3 localPosition { get => _localPosition; set => _localPosition = value; }
         public Quaternion localRotation { get => _localRotation; set => _localRotation = Quaternion.Normalize(value); }
         public Vector3 localScale { get => _localScale; set => _localScale = value; }
-        public Vector3 localEulerAngles => _localRotation.eulerAngles;
 
         public Vector3 position
         {
@@ -218,8 +217,6 @@ namespace UnityEngine
             get => (object)_parent == null ? _localRotation : _parent.rotation * _localRotation;
             set => localRotation = (object)_parent == null ? value : Quaternion.Inverse(_parent.rotation) * value;
         }
-
-        public Vector3 eulerAngles => rotation.eulerAngles;
 
         /// <summary>The world scale along the object's own axes (exact unless a parent skews it).</summary>
         public Vector3 lossyScale
