@@ -262,14 +262,16 @@ internal static class AdjustMode
             // fraction of a second of input would be lost.
             Flush();
             Active = false;
+            bool saved = true;
             if (config != null)
             {
                 config.SaveOnConfigSet = _prevSaveOnSet;
-                // A failed save is ignored, so the mode still closes and the overlay still hides.
-                try { config.Save(); } catch { }
+                // A failed save still closes the mode and hides the overlay, but the player is not
+                // told that the positions were saved.
+                try { config.Save(); } catch { saved = false; }
             }
             if (_root != null) _root.SetActive(false);
-            Player.m_localPlayer?.Message(MessageHud.MessageType.TopLeft, Loc.Get("adjust_saved"), 0, null, false);
+            if (saved) Player.m_localPlayer?.Message(MessageHud.MessageType.TopLeft, Loc.Get("adjust_saved"), 0, null, false);
         }
     }
 
@@ -286,8 +288,7 @@ internal static class AdjustMode
     private static void Add(ConfigEntry<float> e, float d)
     {
         if (Mathf.Abs(d) <= 0.000001f) return;
-        // Values keep three decimals, so a batch smaller than 0.0005 can round away. For example,
-        // 0.100 + 0.0004 stays 0.100.
+        // Values keep five decimals, so even a fine batch of one pixel (0.0000625) still moves them.
         e.Value = Round(e.Value + d);
     }
 
@@ -298,7 +299,7 @@ internal static class AdjustMode
         e.Value = new Vector3(Round(v.x), Round(v.y), Round(v.z));
     }
 
-    private static float Round(float v) => Mathf.Round(v * 1000f) / 1000f;
+    private static float Round(float v) => Mathf.Round(v * 100000f) / 100000f;
 
     private static string Fmt(params (string, float)[] vals)
     {

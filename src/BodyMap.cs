@@ -53,6 +53,7 @@ namespace ValheimHolster
                 string path = Path.Combine(Path.Combine(Paths.ConfigPath, "ValheimHolster"), "BodyMap.txt");
 
                 // Escrevemos o mapa no arquivo e avisamos o jogador
+                Directory.CreateDirectory(Path.GetDirectoryName(path));
                 File.WriteAllText(path, Build(player), Encoding.UTF8);
                 // The player is told only after the write succeeds. Each press overwrites the same
                 // file.

@@ -422,9 +422,9 @@ namespace ValheimHolster
                 newLeft = null;
             }
 
-            // Picking only a left item while a two-handed item is in hand drops the two-hander, or
-            // the left pick would sit beside it.
-            if (pickL != null && pickR == null && UsesBothHands(right))
+            // Picking only a one-handed left item while a two-handed item is in hand drops the
+            // two-hander, or the left pick would sit beside it.
+            if (pickL != null && pickR == null && !UsesBothHands(pickL) && UsesBothHands(right))
             {
                 newRight = null;
             }

@@ -307,9 +307,9 @@ namespace ValheimHolster
                 lRes = null;
             }
             if (lRes != null && lRes == rRes) lRes = null;
-            // Escolha so para a esquerda com um two-hander na direita:
+            // Escolha so para a esquerda, de uma mao, com um two-hander na direita:
             // a direita fica vazia.
-            if (pickL != null && pickR == null && UsesBothHands(curR)) rRes = null;
+            if (pickL != null && pickR == null && !UsesBothHands(pickL) && UsesBothHands(curR)) rRes = null;
 
             // When nothing would change, the method returns here, so no unequip or equip happens
             // and MarkDirty is not called.

@@ -128,6 +128,7 @@ namespace ValheimHolster
                       .Append(kv.Value.y.ToString("R", c)).Append('|')
                       .Append(kv.Value.z.ToString("R", c)).Append('|')
                       .Append(kv.Value.w.ToString("R", c)).AppendLine();
+                Directory.CreateDirectory(Path.GetDirectoryName(SharedPath));
                 File.WriteAllText(SharedPath, sb.ToString());
             }
             catch { /* o arquivo é cache, não é obrigatório */ }

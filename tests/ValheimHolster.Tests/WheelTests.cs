@@ -48,5 +48,15 @@ namespace ValheimHolster.Tests
             Game.Run("release R", "wait 0.5");
             Assert.Contains("hands: right=AxeBronze", Game.Run("show"));
         }
+
+        [Fact]
+        public void TwoHanderPickedForTheLeftReplacesTheTwoHanderInHand()
+        {
+            Game.NewPlayer();
+            Game.Run("item Atgeir TwoHandedWeapon Polearms", "item Battleaxe TwoHandedWeapon Axes", "equip Atgeir");
+            // The wheel's release hands its side picks on like this.
+            HolsterLogic.EquipHands(Player.m_localPlayer, null, Player.m_localPlayer.GetInventory().GetAllItems().First(i => i.m_dropPrefab.name == "Battleaxe"));
+            Assert.Contains("hands: right=Battleaxe left=-", Game.Run("show"));
+        }
     }
 }
