@@ -1,5 +1,3 @@
-using BepInEx;
-
 namespace ValheimHolster { internal static class HolsterReplication {
     /// <summary>
     /// Only the owner writes, and only when the value changes, so no network update is sent for an
@@ -9,14 +7,14 @@ namespace ValheimHolster { internal static class HolsterReplication {
       if (!view || !view.IsValid() || !view.IsOwner()) {
         return false;
       }
-      ZDO value = view.GetZDO();
-      if (value == null) {
+      ZDO zdo = view.GetZDO();
+      if (zdo == null) {
         return false;
       }
-      if (value.GetString("ValheimHolster.Extra", "") == snapshot) {
+      if (zdo.GetString(ExtraHolster.ZdoKey, "") == snapshot) {
         return false;
       }
-      value.Set("ValheimHolster.Extra", snapshot);
+      zdo.Set(ExtraHolster.ZdoKey, snapshot);
       return true;
     }
     /// <summary>
@@ -26,7 +24,7 @@ namespace ValheimHolster { internal static class HolsterReplication {
       if (!enabled || !view || !view.IsValid()) {
         return "";
       }
-      return view.GetZDO()?.GetString("ValheimHolster.Extra", "") ?? "";
+      return view.GetZDO()?.GetString(ExtraHolster.ZdoKey, "") ?? "";
     }
   }
 }

@@ -5,26 +5,18 @@ namespace ValheimHolster {
     /// previous value is restored in finally, so nested calls are handled too.
     /// </summary>
     public static void Toggle(Player player) {
-      bool previous = HolsterLogic
-        .ModCall; HolsterLogic.ModCall = true;
+      bool previous = HolsterLogic.ModCall;
+      HolsterLogic.ModCall = true;
       try {
-        if (
-          VanillaAccess.RightItem(
-            player
-          ) != null || VanillaAccess.LeftItem(player) != null
-        ) {
+        if (VanillaAccess.RightItem(player) != null || VanillaAccess.LeftItem(player) != null) {
           // Stowing is skipped during an attack or dodge; drawing is skipped while swimming unless
           // the player is on the ground.
           if (!player.InAttack() && !player.InDodge()) {
             player.HideHandItems(false, true);
           }
-        } else if (!player.IsSwimming(
-              ) || player.IsOnGround()
-            ) {
+        } else if (!player.IsSwimming() || player.IsOnGround()) {
           if (!player.InDodge()) {
-            VanillaAccess.ShowHandItems(
-              player
-            );
+            VanillaAccess.ShowHandItems(player);
           }
         }
       } finally {

@@ -60,8 +60,8 @@ namespace ValheimHolster
 
             // Config has no setter, so its backing field is set through reflection. If the field
             // is not found, Config keeps the default file.
-            var prop = AccessTools.Field(typeof(BaseUnityPlugin), "<Config>k__BackingField");
-            if (prop != null) prop.SetValue(this, cfg);
+            var field = AccessTools.Field(typeof(BaseUnityPlugin), "<Config>k__BackingField");
+            if (field != null) field.SetValue(this, cfg);
             else Log.LogWarning("Não deu pra trocar a Config do plugin — o Configuration Manager pode não mostrar as opções.");
             return cfg;
         }

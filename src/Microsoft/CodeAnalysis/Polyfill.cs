@@ -15,10 +15,10 @@ namespace System.Runtime.CompilerServices
     {
         public readonly int Version;
 
-        public RefSafetyRulesAttribute(int a)
+        public RefSafetyRulesAttribute(int version)
         {
             // Stores the argument unchanged.
-            Version = a;
+            Version = version;
         }
     }
 }

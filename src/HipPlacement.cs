@@ -1,5 +1,4 @@
 using System.Globalization;
-using HarmonyLib;
 
 namespace ValheimHolster { internal struct HipPlacement {
     internal float Angle, Roll, Up, Forward, Inward;
