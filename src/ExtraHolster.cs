@@ -183,7 +183,7 @@ namespace ValheimHolster
             Inventory inv = p.GetInventory();
             if (inv == null) return 0;
 
-            ItemDrop.ItemData back = null;
+            ItemDrop.ItemData bow = null;
             foreach (ItemDrop.ItemData it in inv.GetAllItems())
             {
                 if (it?.m_shared == null) continue;
@@ -192,21 +192,21 @@ namespace ValheimHolster
 
                 // An equipped bow wins at once; otherwise the first marked bow in inventory order
                 // is used. Bows with no ammo type are skipped.
-                if (it.m_equipped) { back = it; break; }
-                if (back == null && HolsterLogic.IsMarked(it)) back = it;
+                if (it.m_equipped) { bow = it; break; }
+                if (bow == null && HolsterLogic.IsMarked(it)) bow = it;
             }
-            if (back == null) return 0;
+            if (bow == null) return 0;
 
             // Keeps the player's chosen ammo if it matches the bow and is still in the inventory;
             // otherwise takes the first matching stack.
             ItemDrop.ItemData ammo = p.GetAmmoItem();
-            if (ammo == null || ammo.m_shared.m_ammoType != back.m_shared.m_ammoType
+            if (ammo == null || ammo.m_shared.m_ammoType != bow.m_shared.m_ammoType
                 || !inv.ContainsItem(ammo))
-                ammo = inv.GetAmmoItem(back.m_shared.m_ammoType, null);
+                ammo = inv.GetAmmoItem(bow.m_shared.m_ammoType, null);
 
             // A zero hash can't be told apart from "nothing", so it is reported as -1.
             int hash = ammo != null ? HolsterLogic.ItemHash(ammo) : 0;
-            return hash != 0 ? hash : -1;
+            return hash != 0 ? hash : Quiver.Empty;
         }
 
         /// <summary>
@@ -238,7 +238,7 @@ namespace ValheimHolster
             if (sep <= 0 || raw.Substring(sep + 1) != Layout()) return false;
 
             if (!int.TryParse(raw.Substring(0, sep), NumberStyles.Integer,
-                CultureInfo.InvariantCulture, out int v) || v <= 0 || v > 10)
+                CultureInfo.InvariantCulture, out int v) || v <= 0 || v > (int)HolsterJoints.MaxJoint)
                 return false;
 
             joint = (HolsterJoint)v;
@@ -248,11 +248,11 @@ namespace ValheimHolster
         private static void SetHome(ItemDrop.ItemData item, HolsterJoint joint)
         {
             if (item?.m_customData == null || joint == HolsterJoint.None) return;
-            string val = ((int)joint).ToString(CultureInfo.InvariantCulture) + "|" + Layout();
+            string value = ((int)joint).ToString(CultureInfo.InvariantCulture) + "|" + Layout();
 
             // Skips rewriting customData when the value is already equal.
-            if (item.m_customData.TryGetValue(HomeKey, out string cur) && cur == val) return;
-            item.m_customData[HomeKey] = val;
+            if (item.m_customData.TryGetValue(HomeKey, out string current) && current == value) return;
+            item.m_customData[HomeKey] = value;
         }
 
         /// <summary>
@@ -303,30 +303,30 @@ namespace ValheimHolster
             if (inv == null) return "";
 
             // Arma na mão fica no osso vanilla; no preview do menu as mãos não contam.
-            ItemDrop.ItemData _inR = preview ? null : VanillaAccess.HiddenRightItem((Humanoid)p);
-            ItemDrop.ItemData _inL = preview ? null : VanillaAccess.HiddenLeftItem((Humanoid)p);
+            ItemDrop.ItemData hiddenRight = preview ? null : VanillaAccess.HiddenRightItem(p);
+            ItemDrop.ItemData hiddenLeft = preview ? null : VanillaAccess.HiddenLeftItem(p);
 
             // Hands are freed only in the main menu preview with the option on.
-            bool _freeHands = preview && HolsterConfig.MenuFreeHands.Value && MenuHelper.InMainMenu;
+            bool freeHands = preview && HolsterConfig.MenuFreeHands.Value && MenuHelper.InMainMenu;
 
             int max = HolsterConfig.MaxExtras.Value;
             var candidates = new List<ItemDrop.ItemData>();
             var seen = new HashSet<ItemDrop.ItemData>();
             // Hand items go in first even when unmarked. A two-handed item held in both hands is
             // added once.
-            if (_inR != null) candidates.Add(_inR);
-            if (_inL != null && _inL != _inR) candidates.Add(_inL);
+            if (hiddenRight != null) candidates.Add(hiddenRight);
+            if (hiddenLeft != null && hiddenLeft != hiddenRight) candidates.Add(hiddenLeft);
             var markedOnly = new List<ItemDrop.ItemData>();      // marcado e guardado
             foreach (ItemDrop.ItemData item in HolsterLogic.PlacementOrder(inv))
             {
                 if (!HolsterLogic.IsMarked(item)) continue;
                 if (!HolsterLogic.CanHolster(item)) continue;
-                if (item == _inR || item == _inL) continue;
+                if (item == hiddenRight || item == hiddenLeft) continue;
                 if (HolsterLogic.ItemHash(item) == 0) continue;
                 // Equipped items not in a hand reserve joints in game and are recorded in seen so
                 // stored weapons can take their joints later. In preview they are dropped unless
                 // hands are freed.
-                if (item.m_equipped && !_freeHands)
+                if (item.m_equipped && !freeHands)
                 {
                     if (!preview) { candidates.Add(item); seen.Add(item); }
                     continue;
@@ -355,21 +355,21 @@ namespace ValheimHolster
 
             Dictionary<ItemDrop.ItemData, HolsterJoint> placed = _placed;
             placed.Clear();
-            HolsterJoint principal = HolsterJoint.None, sinistra = HolsterJoint.None;
+            HolsterJoint rightJoint = HolsterJoint.None, leftJoint = HolsterJoint.None;
 
             foreach (ItemDrop.ItemData item in candidates)
             {
                 // Only the left-hand item uses the left vanilla joint; everything else uses the
                 // right one.
-                bool rightHand = item != _inL;
+                bool rightHand = item != hiddenLeft;
                 // Only weapons in hand may bump a placed item; the others take free joints only.
-                HolsterJoint joint = item == _inR || item == _inL
+                HolsterJoint joint = item == hiddenRight || item == hiddenLeft
                     ? FirstFree(item, rightHand)
                     : FirstFreeNoBump(item, rightHand);
                 if (joint == HolsterJoint.None) continue;
                 placed[item] = joint;
-                if (item == _inR) principal = joint;
-                else if (item == _inL) sinistra = joint;
+                if (item == hiddenRight) rightJoint = joint;
+                else if (item == hiddenLeft) leftJoint = joint;
             }
 
             // Arma guardada que ficou de fora toma o encaixe de uma arma equipada.
@@ -398,19 +398,19 @@ namespace ValheimHolster
 
             // A hand item with no joint falls back to its vanilla joint, which then means "no
             // override".
-            if (_inR != null && principal == HolsterJoint.None)
-                principal = HolsterJoints.VanillaJoint(_inR.m_shared, true);
-            if (_inL != null && sinistra == HolsterJoint.None)
-                sinistra = HolsterJoints.VanillaJoint(_inL.m_shared, false);
+            if (hiddenRight != null && rightJoint == HolsterJoint.None)
+                rightJoint = HolsterJoints.VanillaJoint(hiddenRight.m_shared, true);
+            if (hiddenLeft != null && leftJoint == HolsterJoint.None)
+                leftJoint = HolsterJoints.VanillaJoint(hiddenLeft.m_shared, false);
 
             if (!preview)
             {
                 // Set only when the joint differs from vanilla; None tells viewers to keep the
                 // vanilla joint.
-                VanillaRight = _inR != null && principal != HolsterJoints.VanillaJoint(_inR.m_shared, true)
-                    ? principal : HolsterJoint.None;
-                VanillaLeft = _inL != null && sinistra != HolsterJoints.VanillaJoint(_inL.m_shared, false)
-                    ? sinistra : HolsterJoint.None;
+                VanillaRight = hiddenRight != null && rightJoint != HolsterJoints.VanillaJoint(hiddenRight.m_shared, true)
+                    ? rightJoint : HolsterJoint.None;
+                VanillaLeft = hiddenLeft != null && leftJoint != HolsterJoints.VanillaJoint(hiddenLeft.m_shared, false)
+                    ? leftJoint : HolsterJoint.None;
             }
 
             // Only stored marked items are published, in placement order, capped at MaxExtras. A
@@ -523,7 +523,7 @@ namespace ValheimHolster
 
             int v = nview.GetZDO().GetInt(rightHand ? VanillaRightKey : VanillaLeftKey);
             // Same 1..10 range as GetHome and Parse; anything else keeps the vanilla joint.
-            if (v <= 0 || v > 10) return HolsterJoint.None;
+            if (v <= 0 || v > (int)HolsterJoints.MaxJoint) return HolsterJoint.None;
             return (HolsterJoint)v;
         }
 
@@ -552,15 +552,15 @@ namespace ValheimHolster
 
             foreach (string part in body.Split(';'))
             {
-                string[] f = part.Split(':');
+                string[] fields = part.Split(':');
                 // Malformed parts are skipped one by one. Variant and quality fall back to 0 if
                 // they don't parse.
-                if (f.Length < 4) continue;
-                if (!int.TryParse(f[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out int joint)) continue;
-                if (!int.TryParse(f[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out int hash)) continue;
-                int.TryParse(f[2], NumberStyles.Integer, CultureInfo.InvariantCulture, out int variant);
-                int.TryParse(f[3], NumberStyles.Integer, CultureInfo.InvariantCulture, out int quality);
-                if (joint <= 0 || joint > 10 || hash == 0) continue;
+                if (fields.Length < 4) continue;
+                if (!int.TryParse(fields[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out int joint)) continue;
+                if (!int.TryParse(fields[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out int hash)) continue;
+                int.TryParse(fields[2], NumberStyles.Integer, CultureInfo.InvariantCulture, out int variant);
+                int.TryParse(fields[3], NumberStyles.Integer, CultureInfo.InvariantCulture, out int quality);
+                if (joint <= 0 || joint > (int)HolsterJoints.MaxJoint || hash == 0) continue;
 
                 into.Add(new ExtraEntry
                 {

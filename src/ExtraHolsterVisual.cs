@@ -89,9 +89,9 @@ namespace ValheimHolster
                 _timer = 0.5f;
                 if (_player == null) _player = GetComponent<Player>();
                 if (_player == null) return;
-                bool _menuOk = HolsterConfig.Enabled.Value && HolsterConfig.ShowInMenu.Value;
-                data = _menuOk ? ExtraHolster.Compute(_player, true) : "";
-                UpdateMenuHands(_menuOk && HolsterConfig.MenuFreeHands.Value && MenuHelper.InMainMenu);
+                bool showInMenu = HolsterConfig.Enabled.Value && HolsterConfig.ShowInMenu.Value;
+                data = showInMenu ? ExtraHolster.Compute(_player, true) : "";
+                UpdateMenuHands(showInMenu && HolsterConfig.MenuFreeHands.Value && MenuHelper.InMainMenu);
             }
             else
             {
@@ -111,10 +111,10 @@ namespace ValheimHolster
             }
 
             // Instância destruída por fora: remonta.
-            bool morreu = false;
+            bool destroyed = false;
             // An instance destroyed elsewhere forces a rebuild even if the data is unchanged.
             foreach (GameObject go in _instances)
-                if (go == null) { morreu = true; break; }
+                if (go == null) { destroyed = true; break; }
 
             if (Transmog.Available)
             {
@@ -124,13 +124,13 @@ namespace ValheimHolster
                 transmog = Transmog.Signature(_vis, _sigEntries);
             }
 
-            if (data == _last && _lastRevision == (int)HolsterConfig.VisualRevision
-                && transmog == _lastTransmog && !morreu)
+            if (data == _last && _lastRevision == HolsterConfig.VisualRevision
+                && transmog == _lastTransmog && !destroyed)
                 return;
 
             _last = data;
             _lastTransmog = transmog;
-            _lastRevision = (int)HolsterConfig.VisualRevision;
+            _lastRevision = HolsterConfig.VisualRevision;
             Rebuild();
         }
 
@@ -183,10 +183,10 @@ namespace ValheimHolster
 
             // Rebuilds when the ammo or visual revision changes, or when the quiver was lost while
             // one is wanted.
-            if (want == _quiverHash && _quiverRevision == (int)HolsterConfig.VisualRevision
+            if (want == _quiverHash && _quiverRevision == HolsterConfig.VisualRevision
                 && (want == 0 || _quiver != null)) return;
             _quiverHash = want;
-            _quiverRevision = (int)HolsterConfig.VisualRevision;
+            _quiverRevision = HolsterConfig.VisualRevision;
 
             if (_quiver != null) Destroy(_quiver);
             _quiver = want != 0 ? Quiver.Build(_vis, want) : null;
@@ -267,19 +267,19 @@ namespace ValheimHolster
                         drop != null ? drop.m_itemData.m_shared : null);
                 }
                 {
-                    GameObject _prefab = ObjectDB.instance.GetItemPrefab(e.Hash);
-                    ItemDrop _drop = _prefab != null ? _prefab.GetComponent<ItemDrop>() : null;
+                    GameObject prefab = ObjectDB.instance.GetItemPrefab(e.Hash);
+                    ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
                     // The club back pose applies only off the hips. IsCross picks the variant.
-                    if (_drop != null && HolsterLogic.ClubOnBack(_drop.m_itemData.m_shared)
+                    if (drop != null && HolsterLogic.ClubOnBack(drop.m_itemData.m_shared)
                         && e.Joint != HolsterJoint.HipLeft && e.Joint != HolsterJoint.HipRight)
                         HolsterLogic.ApplyClubBack(go.transform, _vis.transform, HolsterJoints.IsCross(e.Joint));
                 }
 
                 if (e.Joint == HolsterJoint.BackShield)
                 {
-                    GameObject _prefab = ObjectDB.instance.GetItemPrefab(e.Hash);
-                    ItemDrop _drop = _prefab != null ? _prefab.GetComponent<ItemDrop>() : null;
-                    if (_drop != null && ShieldPose.IsShield(_drop.m_itemData.m_shared))
+                    GameObject prefab = ObjectDB.instance.GetItemPrefab(e.Hash);
+                    ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
+                    if (drop != null && ShieldPose.IsShield(drop.m_itemData.m_shared))
                         ShieldPose.Apply(go.transform, _vis.transform);
                 }
 

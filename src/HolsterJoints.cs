@@ -217,7 +217,7 @@ namespace ValheimHolster
             }
 
             // O par escolhido é o que fica mais afastado entre si e mais perto do centro do osso.
-            Transform a = null, b = null;
+            Transform left = null, right = null;
             float best = 0f;
             foreach (Transform x in roots)
             {
@@ -228,8 +228,8 @@ namespace ValheimHolster
                 foreach (Transform y in roots)
                 {
                     if (y == x) continue;
-                    string key2 = SideKey(y.name, out int side2);
-                    if (side2 <= 0 || key2 != key) continue;
+                    string otherKey = SideKey(y.name, out int otherSide);
+                    if (otherSide <= 0 || otherKey != key) continue;
                     Vector3 px = bone.InverseTransformPoint(x.position);
                     Vector3 py = bone.InverseTransformPoint(y.position);
                     float diff = (py - px).sqrMagnitude;
@@ -239,18 +239,18 @@ namespace ValheimHolster
                     float score = diff / (1f + (px + py).sqrMagnitude);
                     // best starts at 0, so a pair needs a positive score. Children at the same
                     // spot are never chosen, because their normal would be zero.
-                    if (diff > 1e-8f && score > best) { best = score; a = x; b = y; }
+                    if (diff > 1e-8f && score > best) { best = score; left = x; right = y; }
                 }
             }
-            if (a == null) return false;
+            if (left == null) return false;
 
-            Vector3 pa = bone.InverseTransformPoint(a.position);
-            Vector3 pb = bone.InverseTransformPoint(b.position);
+            Vector3 pa = bone.InverseTransformPoint(left.position);
+            Vector3 pb = bone.InverseTransformPoint(right.position);
             // The normal is bone-local and points from the Left child toward the Right one. The
             // plane passes through their midpoint.
             normal = (pb - pa).normalized;
             point = (pa + pb) * 0.5f;
-            Plugin.Log.LogInfo($"Simetria de {bone.name}: {a.name} / {b.name}");
+            Plugin.Log.LogInfo($"Simetria de {bone.name}: {left.name} / {right.name}");
             return true;
         }
 
@@ -264,7 +264,7 @@ namespace ValheimHolster
                 foreach (Transform y in list)
                 {
                     if (y == x) continue;
-                    if (SideKey(y.name, out int s2) == key && s2 > 0) return true;
+                    if (SideKey(y.name, out int otherSide) == key && otherSide > 0) return true;
                 }
             }
             return false;
@@ -277,20 +277,19 @@ namespace ValheimHolster
         {
             side = 0;
             if (string.IsNullOrEmpty(name)) return null;
-            string s = name;
             // "Left" is tested before "Right", case-insensitively, and only its first occurrence
             // is removed. Keys are lowercased, so "LeftHand" and "righthand" match as a pair.
-            int i = s.IndexOf("Left", System.StringComparison.OrdinalIgnoreCase);
-            if (i >= 0) { side = -1; return s.Remove(i, "Left".Length).ToLowerInvariant(); }
-            i = s.IndexOf("Right", System.StringComparison.OrdinalIgnoreCase);
-            if (i >= 0) { side = +1; return s.Remove(i, "Right".Length).ToLowerInvariant(); }
-            string low = s.ToLowerInvariant();
+            int i = name.IndexOf("Left", System.StringComparison.OrdinalIgnoreCase);
+            if (i >= 0) { side = -1; return name.Remove(i, "Left".Length).ToLowerInvariant(); }
+            i = name.IndexOf("Right", System.StringComparison.OrdinalIgnoreCase);
+            if (i >= 0) { side = +1; return name.Remove(i, "Right".Length).ToLowerInvariant(); }
+            string low = name.ToLowerInvariant();
             // Suffix forms such as "_L"/"_R" are tried only when the name has no Left or Right
             // word. A name with no side gives null.
-            foreach (var (a, b) in new[] { ("_l", "_r"), (".l", ".r"), (" l", " r") })
+            foreach (var (leftSuffix, rightSuffix) in new[] { ("_l", "_r"), (".l", ".r"), (" l", " r") })
             {
-                if (low.EndsWith(a)) { side = -1; return low.Substring(0, low.Length - a.Length); }
-                if (low.EndsWith(b)) { side = +1; return low.Substring(0, low.Length - b.Length); }
+                if (low.EndsWith(leftSuffix)) { side = -1; return low.Substring(0, low.Length - leftSuffix.Length); }
+                if (low.EndsWith(rightSuffix)) { side = +1; return low.Substring(0, low.Length - rightSuffix.Length); }
             }
             return null;
         }
@@ -345,21 +344,21 @@ namespace ValheimHolster
             if (backOffset != 0f)
                 pos += parent.InverseTransformDirection(rest * Vector3.back) * backOffset / Mathf.Max(parent.lossyScale.x, 0.0001f);
 
-            var go = new GameObject(name).transform;
-            go.SetParent(parent, false);
-            go.localPosition = pos;
-            go.localRotation = rot;
-            go.localScale = source.localScale;
+            var mirror = new GameObject(name).transform;
+            mirror.SetParent(parent, false);
+            mirror.localPosition = pos;
+            mirror.localRotation = rot;
+            mirror.localScale = source.localScale;
 
             // O mesmo ponto em coordenadas do boneco, antes e depois do espelhamento.
             try
             {
                 Quaternion toBody = Quaternion.Inverse(root.rotation);
-                Plugin.Log.LogInfo($"Encaixe espelhado {name}: origem {toBody * (source.position - root.position)} -> {toBody * (go.position - root.position)}");
+                Plugin.Log.LogInfo($"Encaixe espelhado {name}: origem {toBody * (source.position - root.position)} -> {toBody * (mirror.position - root.position)}");
             }
             catch { /* só o log */ }
 
-            return go;
+            return mirror;
         }
     }
 }

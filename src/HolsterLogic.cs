@@ -611,7 +611,7 @@ namespace ValheimHolster
             Quaternion drop = Quaternion.AngleAxis(roll * side, z) * Quaternion.AngleAxis(tilt, x);
             // The blade hangs down (-y) unless the weapon is an axe or club carried head-up.
             Vector3 bladeDir = drop * (axeHipHeadUp ? y : -y), edgeDir = drop * z;
-            float halfLen = 0f;
+            float tipDistance = 0f;
             Vector3 blade, edge;
             float bladeLen;
             if (TryGetBladeAxes(t, out blade, out edge, out bladeLen))
@@ -621,7 +621,7 @@ namespace ValheimHolster
                 Quaternion have = Quaternion.LookRotation(blade, edge);
                 t.rotation = want * Quaternion.Inverse(have);
                 // This is the pivot-to-tip distance from TryGetBladeAxes, in world units.
-                halfLen = bladeLen * Mathf.Abs(t.lossyScale.x);
+                tipDistance = bladeLen * Mathf.Abs(t.lossyScale.x);
             }
             else
             {
@@ -642,7 +642,7 @@ namespace ValheimHolster
             t.rotation = t.rotation * Quaternion.Euler(r);
             // A head-up axe is pulled back along the blade by three quarters of that length. For
             // example, length 0.8 at scale 1 moves it 0.6 against bladeDir.
-            if (axeHipHeadUp && halfLen > 0f) t.position -= bladeDir * (halfLen * 0.75f);
+            if (axeHipHeadUp && tipDistance > 0f) t.position -= bladeDir * (tipDistance * 0.75f);
             float ls = Mathf.Abs(character.lossyScale.x);
             // Offsets are in frame axes and scaled by the character's absolute x scale. The inward
             // term flips with side: -x on the left, +x on the right.

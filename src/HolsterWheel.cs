@@ -222,10 +222,10 @@ namespace ValheimHolster {
 
     private static void UpdatePicksLabel() {
       if (_picksLabel == null) return;
-      string l = _pickL != null ? ItemName(_pickL) : "—";
-      string r = _pickR != null ? ItemName(_pickR) : "—";
+      string leftName = _pickL != null ? ItemName(_pickL) : "—";
+      string rightName = _pickR != null ? ItemName(_pickR) : "—";
       // The label stays blank until a side is picked; an unpicked side shows a dash.
-      _picksLabel.text = _pickL == null && _pickR == null ? "" : $"E: {l}   ·   D: {r}";
+      _picksLabel.text = _pickL == null && _pickR == null ? "" : $"E: {leftName}   ·   D: {rightName}";
     }
 
     /// <summary>Pad equivalent of the mouse spin: the right stick (or D-pad) moves the selection one
@@ -358,14 +358,14 @@ namespace ValheimHolster {
 
         // sweep from a point just behind the pointer (clockwise) into its slot, staggered
         float prog = (t - i * SlotStagger) / SlotInTime;
-        float radius = HolsterWheel.RingRadius * UiUtil.EaseOutBack(prog);
+        float radius = RingRadius * UiUtil.EaseOutBack(prog);
         float alpha = UiUtil.EaseOutCubic(prog);
 
         // DeltaAngle wraps to -180..180 so the wheel loops; rel = 0 places the slot at 90°, the
         // top. With step 60 and _currentIndex 2, slot 0 gets rel 120 and sits at 210°.
         float rel = Mathf.DeltaAngle(0f, (_currentIndex - i) * step); // clockwise = slot shows at top
-        float a = (90f + rel) * Mathf.Deg2Rad;
-        s.Root.anchoredPosition = new Vector2(Mathf.Cos(a), Mathf.Sin(a)) * radius;
+        float angle = (90f + rel) * Mathf.Deg2Rad;
+        s.Root.anchoredPosition = new Vector2(Mathf.Cos(angle), Mathf.Sin(angle)) * radius;
 
         // near is 1 at the top and 0 from 150° away onward; it dims far slots to 35% alpha and
         // shrinks them to 0.82 scale.
@@ -420,10 +420,7 @@ namespace ValheimHolster {
       if (_label == null) return;
       if (item == null) { _label.text = ""; _subLabel.text = ""; return; }
 
-      string name = Localization.instance != null
-        ? Localization.instance.Localize(item.m_shared.m_name)
-        : item.m_shared.m_name;
-      _label.text = name;
+      _label.text = ItemName(item);
 
       Player p = Player.m_localPlayer;
       bool holstered = p != null &&
@@ -433,17 +430,17 @@ namespace ValheimHolster {
     }
 
     private static string KindName(ItemDrop.ItemData item) {
-      var s = item.m_shared;
+      var shared = item.m_shared;
       // Staffs are checked first so they win over their item-type case.
-      if (HolsterJoints.IsStaff(s)) return Loc.Get("kind_staff");
-      switch (s.m_itemType) {
+      if (HolsterJoints.IsStaff(shared)) return Loc.Get("kind_staff");
+      switch (shared.m_itemType) {
         // Bows and crossbows share the Bow type; the skill tells them apart.
-        case ItemDrop.ItemData.ItemType.Bow: return s.m_skillType == Skills.SkillType.Crossbows ? Loc.Get("kind_crossbow") : Loc.Get("kind_bow");
+        case ItemDrop.ItemData.ItemType.Bow: return shared.m_skillType == Skills.SkillType.Crossbows ? Loc.Get("kind_crossbow") : Loc.Get("kind_bow");
         case ItemDrop.ItemData.ItemType.Shield: return Loc.Get("kind_shield");
         case ItemDrop.ItemData.ItemType.TwoHandedWeapon:
         case ItemDrop.ItemData.ItemType.TwoHandedWeaponLeft: return Loc.Get("kind_twohanded");
         case ItemDrop.ItemData.ItemType.OneHandedWeapon:
-          return s.m_skillType == Skills.SkillType.Spears ? Loc.Get("kind_spear") : (s.m_skillType == Skills.SkillType.Knives ? Loc.Get("kind_knife") : Loc.Get("kind_onehanded"));
+          return shared.m_skillType == Skills.SkillType.Spears ? Loc.Get("kind_spear") : (shared.m_skillType == Skills.SkillType.Knives ? Loc.Get("kind_knife") : Loc.Get("kind_onehanded"));
         case ItemDrop.ItemData.ItemType.Torch: return Loc.Get("kind_torch");
         case ItemDrop.ItemData.ItemType.Tool: return Loc.Get("kind_tool");
         default: return "";
@@ -479,9 +476,8 @@ namespace ValheimHolster {
       s.Icon = NewImage("Icon", rt, item.GetIcon(), IconSize);
       s.Icon.preserveAspect = true;
       // side badge in the lower-right corner (E = off hand, D = main hand)
-      const float bOff = SlotSize * 0.36f;
-      TMP_FontAsset badgeFont = FindGameFont();
-      s.Badge = NewText("Badge", rt, badgeFont, 22f, 14f, PickColor, new Vector2(bOff, -bOff), 34f, FontStyles.Bold);
+      const float badgeOffset = SlotSize * 0.36f;
+      s.Badge = NewText("Badge", rt, FindGameFont(), 22f, 14f, PickColor, new Vector2(badgeOffset, -badgeOffset), 34f, FontStyles.Bold);
       s.Badge.text = "";
       return s;
     }
@@ -595,12 +591,12 @@ namespace ValheimHolster {
       // 1) the native Hud's own TMP labels: the font the game itself uses on screen
       var votes = new Dictionary<TMP_FontAsset, int>();
       // Without a Hud, every loaded TMP text votes instead.
-      var hudTexts = Hud.instance != null
+      var texts = Hud.instance != null
         ? Hud.instance.GetComponentsInChildren<TMP_Text>(true)
         : Resources.FindObjectsOfTypeAll<TMP_Text>();
-      foreach (var t in hudTexts) {
+      foreach (var t in texts) {
         if (t == null || t.font == null) continue;
-        votes.TryGetValue(t.font, out int v); votes[t.font] = v + 1;
+        votes.TryGetValue(t.font, out int count); votes[t.font] = count + 1;
       }
       int best = -1;
       foreach (var kv in votes) {
