@@ -60,16 +60,16 @@ internal static class AdjustMode
         list.Add(new Target
         {
             Key = "part_sword",
-            Apply = (m, r) =>
+            Apply = (move, turn) =>
             {
                 // The sign from HipSide flips the inward and roll deltas. The same mouse direction
                 // then maps to opposite config directions depending on that value.
-                float s = HolsterLogic.HipSide();
-                Add(HolsterConfig.HipInward, -s * m.x);
-                Add(HolsterConfig.HipUp, m.y);
-                Add(HolsterConfig.HipForward, m.z);
-                Add(HolsterConfig.HipRollOut, s * r.x);
-                Add(HolsterConfig.HipTiltBack, r.y);
+                float side = HolsterLogic.HipSide();
+                Add(HolsterConfig.HipInward, -side * move.x);
+                Add(HolsterConfig.HipUp, move.y);
+                Add(HolsterConfig.HipForward, move.z);
+                Add(HolsterConfig.HipRollOut, side * turn.x);
+                Add(HolsterConfig.HipTiltBack, turn.y);
             },
             Describe = () => Fmt(("x", HolsterConfig.HipInward.Value), ("y", HolsterConfig.HipUp.Value), ("z", HolsterConfig.HipForward.Value))
                             + Deg(HolsterConfig.HipTiltBack.Value, HolsterConfig.HipRollOut.Value),
@@ -78,14 +78,14 @@ internal static class AdjustMode
         list.Add(new Target
         {
             Key = "part_knife",
-            Apply = (m, r) =>
+            Apply = (move, turn) =>
             {
-                float s = HolsterLogic.HipSide();
-                Add(HolsterConfig.KnifeInward, -s * m.x);
-                Add(HolsterConfig.KnifeUp, m.y);
-                Add(HolsterConfig.KnifeForward, m.z);
-                Add(HolsterConfig.KnifeRoll, s * r.x);
-                Add(HolsterConfig.KnifeTilt, r.y);
+                float side = HolsterLogic.HipSide();
+                Add(HolsterConfig.KnifeInward, -side * move.x);
+                Add(HolsterConfig.KnifeUp, move.y);
+                Add(HolsterConfig.KnifeForward, move.z);
+                Add(HolsterConfig.KnifeRoll, side * turn.x);
+                Add(HolsterConfig.KnifeTilt, turn.y);
             },
             Describe = () => Fmt(("x", HolsterConfig.KnifeInward.Value), ("y", HolsterConfig.KnifeUp.Value), ("z", HolsterConfig.KnifeForward.Value))
                             + Deg(HolsterConfig.KnifeTilt.Value, HolsterConfig.KnifeRoll.Value),
@@ -94,14 +94,14 @@ internal static class AdjustMode
         list.Add(new Target
         {
             Key = "part_axe",
-            Apply = (m, r) =>
+            Apply = (move, turn) =>
             {
-                float s = HolsterLogic.HipSide(axe: true);
-                Add(HolsterConfig.AxeInward, -s * m.x);
-                Add(HolsterConfig.AxeUp, m.y);
-                Add(HolsterConfig.AxeForward, m.z);
-                Add(HolsterConfig.AxeRoll, s * r.x);
-                Add(HolsterConfig.AxeTilt, r.y);
+                float side = HolsterLogic.HipSide(axe: true);
+                Add(HolsterConfig.AxeInward, -side * move.x);
+                Add(HolsterConfig.AxeUp, move.y);
+                Add(HolsterConfig.AxeForward, move.z);
+                Add(HolsterConfig.AxeRoll, side * turn.x);
+                Add(HolsterConfig.AxeTilt, turn.y);
             },
             Describe = () => Fmt(("x", HolsterConfig.AxeInward.Value), ("y", HolsterConfig.AxeUp.Value), ("z", HolsterConfig.AxeForward.Value))
                             + Deg(HolsterConfig.AxeTilt.Value, HolsterConfig.AxeRoll.Value),
@@ -110,12 +110,12 @@ internal static class AdjustMode
         list.Add(new Target
         {
             Key = "part_club",
-            Apply = (m, r) =>
+            Apply = (move, turn) =>
             {
-                AddV(HolsterConfig.ClubBackPosition, m);
+                AddV(HolsterConfig.ClubBackPosition, move);
                 // Vertical input turns about x and horizontal input turns about negative z. This
                 // mode never changes y.
-                AddV(HolsterConfig.ClubBackRotation, new Vector3(r.y, 0f, -r.x));
+                AddV(HolsterConfig.ClubBackRotation, new Vector3(turn.y, 0f, -turn.x));
             },
             Describe = () => FmtV(HolsterConfig.ClubBackPosition.Value) + Deg(HolsterConfig.ClubBackRotation.Value.x, HolsterConfig.ClubBackRotation.Value.z),
             Entries = new ConfigEntryBase[] { HolsterConfig.ClubBackPosition, HolsterConfig.ClubBackRotation },
@@ -123,10 +123,10 @@ internal static class AdjustMode
         list.Add(new Target
         {
             Key = "part_quiver",
-            Apply = (m, r) =>
+            Apply = (move, turn) =>
             {
-                AddV(HolsterConfig.QuiverPosition, m);
-                AddV(HolsterConfig.QuiverRotation, new Vector3(r.y, 0f, -r.x));
+                AddV(HolsterConfig.QuiverPosition, move);
+                AddV(HolsterConfig.QuiverRotation, new Vector3(turn.y, 0f, -turn.x));
             },
             Describe = () => FmtV(HolsterConfig.QuiverPosition.Value) + Deg(HolsterConfig.QuiverRotation.Value.x, HolsterConfig.QuiverRotation.Value.z),
             Entries = new ConfigEntryBase[] { HolsterConfig.QuiverPosition, HolsterConfig.QuiverRotation },
@@ -134,10 +134,10 @@ internal static class AdjustMode
         list.Add(new Target
         {
             Key = "part_shield",
-            Apply = (m, r) =>
+            Apply = (move, turn) =>
             {
-                AddV(HolsterConfig.ShieldPosition, m);
-                AddV(HolsterConfig.ShieldRotation, new Vector3(r.y, 0f, -r.x));
+                AddV(HolsterConfig.ShieldPosition, move);
+                AddV(HolsterConfig.ShieldRotation, new Vector3(turn.y, 0f, -turn.x));
             },
             Describe = () => FmtV(HolsterConfig.ShieldPosition.Value) + Deg(HolsterConfig.ShieldRotation.Value.x, HolsterConfig.ShieldRotation.Value.z),
             Entries = new ConfigEntryBase[] { HolsterConfig.ShieldPosition, HolsterConfig.ShieldRotation },
@@ -146,7 +146,7 @@ internal static class AdjustMode
         return list;
     }
 
-    private static int _target;
+    private static int _targetIndex;
     private static Vector3 _pendingMove;
     private static Vector2 _pendingTurn;
     private static float _applyTimer;
@@ -176,10 +176,10 @@ internal static class AdjustMode
         var input = UnityInput.Current;
         // Queued deltas belong to the part that was selected when they were made, so they are
         // applied before the index moves.
-        if (input.GetKeyDown(KeyCode.PageDown)) { Flush(); _target = (_target + 1) % Targets.Count; Refresh(); }
+        if (input.GetKeyDown(KeyCode.PageDown)) { Flush(); _targetIndex = (_targetIndex + 1) % Targets.Count; Refresh(); }
         // Adding Count - 1 keeps the index from going negative, because C# % keeps the sign. With
         // 6 parts, 0 becomes (0 + 5) % 6 = 5.
-        if (input.GetKeyDown(KeyCode.PageUp)) { Flush(); _target = (_target + Targets.Count - 1) % Targets.Count; Refresh(); }
+        if (input.GetKeyDown(KeyCode.PageUp)) { Flush(); _targetIndex = (_targetIndex + Targets.Count - 1) % Targets.Count; Refresh(); }
         if (input.GetKeyDown(KeyCode.Backspace)) { ResetTarget(); Refresh(); }
 
         bool fine = input.GetKey(KeyCode.LeftShift) || input.GetKey(KeyCode.RightShift);
@@ -226,8 +226,7 @@ internal static class AdjustMode
     {
         // Nothing is queued, so nothing is written and the overlay text is left as it is.
         if (_pendingMove == Vector3.zero && _pendingTurn == Vector2.zero) return;
-        var t = Targets[_target];
-        t.Apply(_pendingMove, _pendingTurn);
+        Targets[_targetIndex].Apply(_pendingMove, _pendingTurn);
         _pendingMove = Vector3.zero;
         _pendingTurn = Vector2.zero;
         Refresh();
@@ -279,10 +278,9 @@ internal static class AdjustMode
     {
         _pendingMove = Vector3.zero;
         _pendingTurn = Vector2.zero;
-        var t = Targets[_target];
         // BoxedValue lets the same loop reset both float and Vector3 entries. The queue is cleared
         // first so old deltas don't land on top of the defaults.
-        foreach (var e in t.Entries) e.BoxedValue = e.DefaultValue;
+        foreach (var e in Targets[_targetIndex].Entries) e.BoxedValue = e.DefaultValue;
     }
 
     private static void Add(ConfigEntry<float> e, float d)
@@ -326,9 +324,9 @@ internal static class AdjustMode
     {
         // Calls made before the overlay exists only change values.
         if (_root == null) return;
-        var t = Targets[_target];
+        var t = Targets[_targetIndex];
         // The part number is shown 1-based.
-        _title.text = Loc.Get("adjust_title", Loc.Get(t.Key), _target + 1, Targets.Count);
+        _title.text = Loc.Get("adjust_title", Loc.Get(t.Key), _targetIndex + 1, Targets.Count);
         _values.text = t.Describe();
         string keys = HolsterConfig.AdjustKey.Value.ToString();
         _help.text = Loc.Get("adjust_help", keys);

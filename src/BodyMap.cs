@@ -4,9 +4,6 @@ using System.Globalization;
 using System.IO;
 using System.Text;
 using BepInEx;
-using BepInEx.Logging;
-using BepInEx.Configuration;
-using HarmonyLib;
 using UnityEngine;
 
 namespace ValheimHolster
@@ -50,7 +47,7 @@ namespace ValheimHolster
             try
             {
                 // Definimos o caminho, nome e onde salvar o arquivo do body map
-                string path = Path.Combine(Path.Combine(Paths.ConfigPath, "ValheimHolster"), "BodyMap.txt");
+                string path = Path.Combine(Paths.ConfigPath, Plugin.ModName, "BodyMap.txt");
 
                 // Escrevemos o mapa no arquivo e avisamos o jogador
                 Directory.CreateDirectory(Path.GetDirectoryName(path));
@@ -158,11 +155,11 @@ namespace ValheimHolster
                 Bounds rendererBounds = body.bounds;
 
                 // Comparamos o tamanho da malha gerada com os limites do renderizador
-                Vector3 scaledBakedSize = rendererRotation * bounds.size;
+                Vector3 rotatedBakedSize = rendererRotation * bounds.size;
 
                 // Calculamos o fator de escala da malha gerada
-                float scaleFactor = Mathf.Abs(scaledBakedSize.y) > 0.00001f
-                    ? rendererBounds.size.y / Mathf.Abs(scaledBakedSize.y)
+                float scaleFactor = Mathf.Abs(rotatedBakedSize.y) > 0.00001f
+                    ? rendererBounds.size.y / Mathf.Abs(rotatedBakedSize.y)
                     : 1f;
 
                 // Shifts the scaled mesh so its centre lands on the renderer's world bounds
@@ -199,9 +196,8 @@ namespace ValheimHolster
 
                 // Percorremos o torso em fatias horizontais
                 for (float y = minimumY + (maximumY - minimumY) * 0.3f;
-                     
                      y <= minimumY + (maximumY - minimumY) * 0.8f;
-                     y = y + 0.04f * root.lossyScale.y)
+                     y += 0.04f * root.lossyScale.y)
                 {
                     float minimumX = float.MaxValue;
                     float maximumX = float.MinValue;
@@ -240,9 +236,8 @@ namespace ValheimHolster
                 // Hip rows cover 40% to 62% of height in 0.02 steps with a ±0.01 band. Unlike
                 // slices, every row is written, with "-" for a missing side.
                 for (float y = minimumY + (maximumY - minimumY) * 0.4f;
-                     
                      y <= minimumY + (maximumY - minimumY) * 0.62f;
-                     y = y + 0.02f * root.lossyScale.y)
+                     y += 0.02f * root.lossyScale.y)
                 {
                     Vector3 leftVertex = Vector3.zero;
                     Vector3 rightVertex = Vector3.zero;
@@ -395,8 +390,8 @@ namespace ValheimHolster
             Vector3 maximumPoint = Vector3.negativeInfinity;
 
             Vector3 pivot = toChar(item.position);
-            Vector3 a = pivot;
-            float maximumDistance = -1f;
+            Vector3 farthest = pivot;
+            float maxSqrDistance = -1f;
 
             // Passing false excludes renderers on inactive objects. Disabled renderers and
             // renderer types other than mesh or skinned are skipped too.
@@ -437,30 +432,30 @@ namespace ValheimHolster
                 for (int i = 0; i < 8; i++)
                 {
                     // Calculamos cada um dos oito cantos da caixa da malha
-                    Vector3 localSpace = bounds.center + Vector3.Scale(bounds.extents, new Vector3(
+                    Vector3 localCorner = bounds.center + Vector3.Scale(bounds.extents, new Vector3(
                         (i & 1) == 0 ? -1 : 1,
                         (i & 2) == 0 ? -1 : 1,
                         (i & 4) == 0 ? -1 : 1));
 
-                    Vector3 worldSpace = toChar(renderer.transform.TransformPoint(localSpace));
+                    Vector3 characterCorner = toChar(renderer.transform.TransformPoint(localCorner));
 
-                    minimumPoint = Vector3.Min(minimumPoint, worldSpace);
-                    maximumPoint = Vector3.Max(maximumPoint, worldSpace);
+                    minimumPoint = Vector3.Min(minimumPoint, characterCorner);
+                    maximumPoint = Vector3.Max(maximumPoint, characterCorner);
                     // Squared distance avoids a square root per corner. Because the maximum starts
                     // at -1, the first corner always wins, even at distance 0.
-                    float distance = (worldSpace - pivot).sqrMagnitude;
+                    float sqrDistance = (characterCorner - pivot).sqrMagnitude;
 
-                    if (distance > maximumDistance)
+                    if (sqrDistance > maxSqrDistance)
                     {
                         // Guardamos o canto mais distante do pivot
-                        maximumDistance = distance;
-                        a = worldSpace;
+                        maxSqrDistance = sqrDistance;
+                        farthest = characterCorner;
                     }
                 }
             }
 
             // A direcao vai do pivot ate o ponto mais distante
-            Vector3 direction = (a - pivot).normalized;
+            Vector3 direction = (farthest - pivot).normalized;
 
             string bladeInfo = "-";
 
@@ -477,7 +472,7 @@ namespace ValheimHolster
 
             sb.AppendLine(
                 joint + "/" + item.name + ": pivot " + V(pivot) + " | " + V(minimumPoint) + ".." + V(maximumPoint) +
-                " | dir " + V(direction) + " len " + F(Mathf.Sqrt(Mathf.Max(maximumDistance, 0f))) +
+                " | dir " + V(direction) + " len " + F(Mathf.Sqrt(Mathf.Max(maxSqrDistance, 0f))) +
                 " | " + bladeInfo);
         }
     }

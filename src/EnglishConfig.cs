@@ -72,17 +72,13 @@ namespace ValheimHolster {
         // The section is tracked by its old name, since the Keys lookup uses old names.
         if (trimmed.StartsWith("[") && trimmed.EndsWith("]")) {
           section = trimmed.Substring(1, trimmed.Length - 2);
-          string englishSection;
-          if (Sections.TryGetValue(section, out englishSection)) {
+          if (Sections.TryGetValue(section, out string englishSection)) {
             lines[i] = "[" + englishSection + "]";
           }
         } else if (!trimmed.StartsWith("#") && !trimmed.StartsWith(";")) {
           int equals = lines[i].IndexOf('=');
-          string englishKey;
-          if (
-            equals >= 0 &&
-            Keys.TryGetValue(section + "/" + lines[i].Substring(0, equals).Trim(), out englishKey)
-          ) {
+          if (equals >= 0
+            && Keys.TryGetValue(section + "/" + lines[i].Substring(0, equals).Trim(), out string englishKey)) {
             // Keeps everything from the equals sign on, so the value and its spacing stay
             // unchanged.
             lines[i] = englishKey + " " + lines[i].Substring(equals);

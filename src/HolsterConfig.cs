@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using BepInEx.Configuration;
 using UnityEngine;
 
@@ -117,11 +118,9 @@ namespace ValheimHolster
         /// Old section and key pairs whose values were taken over during this Bind. They are
         /// removed from the file at the end.
         /// </summary>
-        private static readonly System.Collections.Generic.List<ConfigDefinition> _migrated =
-            new System.Collections.Generic.List<ConfigDefinition>();
+        private static readonly List<ConfigDefinition> _migrated = new List<ConfigDefinition>();
         private static ConfigFile _cfg;
-        private static System.Collections.Generic.Dictionary<string,
-            System.Collections.Generic.Dictionary<string, string>> _oldValues;
+        private static Dictionary<string, Dictionary<string, string>> _oldValues;
 
         /// <summary>
         /// Order matters here. The file path and snapshot come first, HipUp is bound before the axe
@@ -132,7 +131,7 @@ namespace ValheimHolster
         public static void Bind(ConfigFile cfg)
         {
             // Only raises a flag. The actual redraw happens later, in TickVisual.
-            void Visual() { _visualPending = true; }
+            void RequestRedraw() { _visualPending = true; }
             _cfg = cfg;
             // A snapshot of the file as it was before anything in this session was bound. Has and
             // TryOld rely on it to tell whether a key was already in the player's file, so it must
@@ -287,17 +286,17 @@ namespace ValheimHolster
                 // the new key is measured from the belt. This base is that hip height as written
                 // in the file. If the text does not parse, the hip value already bound is used
                 // instead, so HipUp must stay bound above this block.
-                float hipBase = TryOld("4 - Hip", "Height", out string hs)
-                    && float.TryParse(hs, System.Globalization.NumberStyles.Float,
-                        System.Globalization.CultureInfo.InvariantCulture, out float hh)
-                    ? hh : HipUp.Value;
+                float hipBase = TryOld("4 - Hip", "Height", out string hipText)
+                    && float.TryParse(hipText, System.Globalization.NumberStyles.Float,
+                        System.Globalization.CultureInfo.InvariantCulture, out float hipValue)
+                    ? hipValue : HipUp.Value;
                 // The old absolute height is base plus offset, clamped to the setting's range. For
                 // example, 0.141 + 0.05 gives 0.191, and 0.25 + 0.1 gives 0.35, which clamps to
                 // 0.3.
-                if (TryOld("4 - Hip", "Axe and mace - height", out string as_)
-                    && float.TryParse(as_, System.Globalization.NumberStyles.Float,
-                        System.Globalization.CultureInfo.InvariantCulture, out float ah))
-                    AxeUp.Value = Mathf.Clamp(hipBase + ah, -0.3f, 0.3f);
+                if (TryOld("4 - Hip", "Axe and mace - height", out string axeText)
+                    && float.TryParse(axeText, System.Globalization.NumberStyles.Float,
+                        System.Globalization.CultureInfo.InvariantCulture, out float axeOffset))
+                    AxeUp.Value = Mathf.Clamp(hipBase + axeOffset, -0.3f, 0.3f);
                 else if (Has("4 - Hip", "Height"))
                     AxeUp.Value = Mathf.Clamp(hipBase, -0.3f, 0.3f);
             }
@@ -434,7 +433,7 @@ namespace ValheimHolster
                 QuiverEnabled, QuiverArrows, QuiverPosition, QuiverRotation, QuiverScale,
                 ShieldStraighten, ShieldPosition, ShieldRotation
             })
-                SubscribeChanged(e, Visual);
+                SubscribeChanged(e, RequestRedraw);
         }
 
         private static void SubscribeChanged(ConfigEntryBase entry, System.Action action)
@@ -446,8 +445,7 @@ namespace ValheimHolster
             if (ev == null) return;
             // The sender and event arguments are ignored, since every subscriber here only needs
             // to know that something changed.
-            System.EventHandler handler =
-                (_, __) => action();
+            System.EventHandler handler = (_, __) => action();
             ev.AddEventHandler(entry, handler);
         }
 
@@ -514,13 +512,12 @@ namespace ValheimHolster
             try
             {
                 // tira da sessão atual e regrava o arquivo só com os nomes novos
-                var orphan = HarmonyLib.AccessTools.Property(typeof(ConfigFile), "OrphanedEntries")
-                    ?.GetValue(_cfg) as
-                    System.Collections.Generic.Dictionary<ConfigDefinition, string>;
+                var orphans = HarmonyLib.AccessTools.Property(typeof(ConfigFile), "OrphanedEntries")
+                    ?.GetValue(_cfg) as Dictionary<ConfigDefinition, string>;
                 // The orphan table is reached by reflection. If it cannot be found, the save still
                 // runs but the old keys remain in the file.
-                if (orphan != null)
-                    foreach (var d in _migrated) orphan.Remove(d);
+                if (orphans != null)
+                    foreach (var definition in _migrated) orphans.Remove(definition);
                 // Saves the file, so every new key is written with its current value, migrated or
                 // default.
                 _cfg.Save();
@@ -536,11 +533,9 @@ namespace ValheimHolster
         }
 
         // lê o .cfg cru (seção -> chave -> valor serializado)
-        private static System.Collections.Generic.Dictionary<string,
-            System.Collections.Generic.Dictionary<string, string>> ReadFile(string path)
+        private static Dictionary<string, Dictionary<string, string>> ReadFile(string path)
         {
-            var all = new System.Collections.Generic.Dictionary<string,
-                System.Collections.Generic.Dictionary<string, string>>();
+            var all = new Dictionary<string, Dictionary<string, string>>();
             try
             {
                 // With no file yet, the result is empty, so no migration happens and every setting
@@ -566,7 +561,7 @@ namespace ValheimHolster
                     // key.
                     if (eq <= 0) continue;
                     if (!all.TryGetValue(section, out var sec))
-                        all[section] = sec = new System.Collections.Generic.Dictionary<string, string>();
+                        all[section] = sec = new Dictionary<string, string>();
                     // Keys and values are trimmed, and values are kept as raw text. If a key
                     // appears twice in a section, the later line wins.
                     sec[line.Substring(0, eq).Trim()] = line.Substring(eq + 1).Trim();

@@ -39,26 +39,26 @@ namespace ValheimHolster
                 ItemDrop.ItemData newLeft = VanillaAccess.LeftItem(h);
 
                 // An old item counts as displaced only if it is in neither hand afterwards. For
-                // example, adding a shield beside a one-handed sword leaves displA null.
-                ItemDrop.ItemData displA =
+                // example, adding a shield beside a one-handed sword leaves displacedRight null.
+                ItemDrop.ItemData displacedRight =
                     __state.Right != null && __state.Right != newRight && __state.Right != newLeft
                         ? __state.Right : null;
-                ItemDrop.ItemData displB =
+                ItemDrop.ItemData displacedLeft =
                     __state.Left != null && __state.Left != newLeft && __state.Left != newRight
                         ? __state.Left : null;
-                if (displA != null || displB != null)
-                    HolsterLogic.RememberLast(h, displA, displB);
+                if (displacedRight != null || displacedLeft != null)
+                    HolsterLogic.RememberLast(h, displacedRight, displacedLeft);
 
                 // The displaced item takes the hidden slot first. Otherwise the previous hidden
                 // item stays if it is still holsterable and is not the item just drawn from it.
                 // Failing both, the slot is cleared.
-                ItemDrop.ItemData prevRight = HolsterLogic.StillHolsterable(h, displA) ? displA
+                ItemDrop.ItemData newHiddenRight = HolsterLogic.StillHolsterable(h, displacedRight) ? displacedRight
                     : HolsterLogic.StillHolsterable(h, __state.HiddenRight) && __state.HiddenRight != item ? __state.HiddenRight : null;
-                ItemDrop.ItemData prevLeft = HolsterLogic.StillHolsterable(h, displB) ? displB
+                ItemDrop.ItemData newHiddenLeft = HolsterLogic.StillHolsterable(h, displacedLeft) ? displacedLeft
                     : HolsterLogic.StillHolsterable(h, __state.HiddenLeft) && __state.HiddenLeft != item ? __state.HiddenLeft : null;
 
-                VanillaAccess.HiddenRightItem(h) = prevRight;
-                VanillaAccess.HiddenLeftItem(h) = prevLeft;
+                VanillaAccess.HiddenRightItem(h) = newHiddenRight;
+                VanillaAccess.HiddenLeftItem(h) = newHiddenLeft;
                 VanillaAccess.SetupVisEquipment(h);
             }
 
@@ -232,9 +232,9 @@ namespace ValheimHolster
             if (drop == null) return true;
             // The third argument is read from __args and treated as true when absent or not a
             // bool.
-            bool vanilla = __args != null && __args.Length > 2 && __args[2] is bool v ? v : true;
+            bool rightHand = __args != null && __args.Length > 2 && __args[2] is bool v ? v : true;
 
-            HolsterJoint joint = ExtraHolster.VanillaOverride(__instance, vanilla);
+            HolsterJoint joint = ExtraHolster.VanillaOverride(__instance, rightHand);
             if (joint != HolsterJoint.None)
             {
                 Transform parent = HolsterJoints.Resolve(__instance, joint);
@@ -278,10 +278,10 @@ namespace ValheimHolster
             // offset.
             if (hip == null) { hip = __instance.m_backTool; writeLeft = false; }
 
-            GameObject one = VanillaAccess.AttachItem(__instance, hash, variant, quality, hip);
-            if (one == null) return true;
-            HolsterLogic.ApplyHipOffset(one.transform, writeLeft, __instance.transform, drop.m_itemData.m_shared);
-            __result = one;
+            GameObject model = VanillaAccess.AttachItem(__instance, hash, variant, quality, hip);
+            if (model == null) return true;
+            HolsterLogic.ApplyHipOffset(model.transform, writeLeft, __instance.transform, drop.m_itemData.m_shared);
+            __result = model;
             return false;
         }
     }

@@ -291,19 +291,19 @@ namespace ValheimHolster
                 return;
             }
             float k = Motion.EaseInOut(Mathf.Clamp01(t));
-            Transform parent = _vis.transform;
+            Transform root = _vis.transform;
             // The source pose is stored relative to the VisEquipment root. Converting it with the
             // root's current transform follows the character if it has moved.
-            Vector3 fromPos = parent.TransformPoint(_from.LocalPos);
-            Quaternion fromRot = parent.rotation * _from.LocalRot;
-            Transform curParent = transform.parent;
+            Vector3 fromPos = root.TransformPoint(_from.LocalPos);
+            Quaternion fromRot = root.rotation * _from.LocalRot;
+            Transform parent = transform.parent;
             // Without a parent, the local target is used as world pose.
-            Vector3 toPos = curParent != null ? curParent.TransformPoint(_toPos) : _toPos;
-            Quaternion toRot = curParent != null ? curParent.rotation * _toRot : _toRot;
+            Vector3 toPos = parent != null ? parent.TransformPoint(_toPos) : _toPos;
+            Quaternion toRot = parent != null ? parent.rotation * _toRot : _toRot;
             // The sideways arc is sin(πk)·0.08·root x-scale. It is zero at both ends and peaks at
             // mid-tween, for example 0.08 units at scale 1.
-            Vector3 pos = Vector3.Lerp(fromPos, toPos, k) + parent.forward
-                        * (Mathf.Sin(k * Mathf.PI) * 0.08f * parent.lossyScale.x);
+            Vector3 pos = Vector3.Lerp(fromPos, toPos, k) + root.forward
+                        * (Mathf.Sin(k * Mathf.PI) * 0.08f * root.lossyScale.x);
             transform.position = pos;
             transform.rotation = Quaternion.Slerp(fromRot, toRot, k);
         }

@@ -169,7 +169,7 @@ namespace ValheimHolster
 
             if (bottom)
             {
-                int c = v.Count;
+                int outerCenter = v.Count;
                 v.Add(Vector3.zero);
                 n.Add(Vector3.down);
                 uv.Add(new Vector2(0.5f, 0.5f));
@@ -183,12 +183,12 @@ namespace ValheimHolster
                 for (int i = 0; i < Segments; i++)
                 {
                     // Wound opposite to the inner floor below, so this disc faces down.
-                    tri.Add(c); tri.Add(c + 1 + i); tri.Add(c + 2 + i);
+                    tri.Add(outerCenter); tri.Add(outerCenter + 1 + i); tri.Add(outerCenter + 2 + i);
                 }
 
                 // The inner floor faces up and sits 1% of the height above the outer cap (0.005
                 // for the tube), so the two discs don't fight for depth.
-                int d = v.Count;
+                int innerCenter = v.Count;
                 float pad = h * 0.01f;
                 v.Add(Vector3.up * pad);
                 n.Add(Vector3.up);
@@ -202,7 +202,7 @@ namespace ValheimHolster
                 }
                 for (int i = 0; i < Segments; i++)
                 {
-                    tri.Add(d); tri.Add(d + 2 + i); tri.Add(d + 1 + i);
+                    tri.Add(innerCenter); tri.Add(innerCenter + 2 + i); tri.Add(innerCenter + 1 + i);
                 }
             }
 
@@ -237,8 +237,8 @@ namespace ValheimHolster
 
         private static GameObject BuildInner(VisEquipment vis, int ammoHash)
         {
-            Transform melee = vis.m_backBow != null ? vis.m_backBow : vis.m_backMelee;
-            if (melee == null || melee.parent == null || ObjectDB.instance == null)
+            Transform anchor = vis.m_backBow != null ? vis.m_backBow : vis.m_backMelee;
+            if (anchor == null || anchor.parent == null || ObjectDB.instance == null)
                 return null;
 
             bool empty = ammoHash == Empty;
@@ -254,7 +254,7 @@ namespace ValheimHolster
             // be null.
             Material[] looks = empty ? SampleMaterials(vis) : parts[0].Item2;
 
-            Transform bodyT = ((Component)vis).transform;
+            Transform bodyT = vis.transform;
             GameObject group = new GameObject("ValheimHolster_Quiver");
             Transform t = group.transform;
             // Parented to the body, not the bone. QuiverFollow sets its world position and
@@ -263,7 +263,7 @@ namespace ValheimHolster
             t.localScale = Vector3.one * HolsterConfig.QuiverScale.Value;
 
             QuiverFollow follow = group.AddComponent<QuiverFollow>();
-            follow.Anchor = melee;
+            follow.Anchor = anchor;
             follow.Character = bodyT;
             follow.Offset = HolsterConfig.QuiverPosition.Value;
             follow.Rotation = Quaternion.Euler(HolsterConfig.QuiverRotation.Value);
@@ -299,12 +299,12 @@ namespace ValheimHolster
             // the clamp.
             float longest = Mathf.Max(size[axis], 0.05f);
 
-            Vector3 onShaft = Vector3.zero;
-            onShaft[axis] = 1f;
+            Vector3 shaftAxis = Vector3.zero;
+            shaftAxis[axis] = 1f;
 
             // A ponta da seta: o extremo da caixa no eixo longitudinal.
-            Vector3 cut = b.center;
-            cut[axis] = b.max[axis];
+            Vector3 tip = b.center;
+            tip[axis] = b.max[axis];
 
             const float Nock = 0.11f;
             // The target length is 0.56 (0.45 + Nock). An arrow 0.8 long gets scale 0.7 and spans
@@ -312,7 +312,7 @@ namespace ValheimHolster
             float scale = Mathf.Clamp((0.45f + Nock) / longest, 0.2f, 1.6f);
 
             // Turns the positive shaft end, taken as the tip, to point down the tube.
-            Quaternion flip = Quaternion.FromToRotation(onShaft, Vector3.down);
+            Quaternion flip = Quaternion.FromToRotation(shaftAxis, Vector3.down);
 
             // 1 to 10 arrows whatever the config says.
             int count = Mathf.Clamp(HolsterConfig.QuiverArrows.Value, 1, 10);
@@ -327,24 +327,24 @@ namespace ValheimHolster
                 // it.
                 float spread = count == 1 ? 0f : Radius * 0.45f;
 
-                Transform at = new GameObject("Arrow" + i).transform;
-                at.SetParent(tubeGo.transform, false);
-                at.localScale = Vector3.one * scale;
+                Transform arrow = new GameObject("Arrow" + i).transform;
+                arrow.SetParent(tubeGo.transform, false);
+                arrow.localScale = Vector3.one * scale;
                 // Up to ±4° of tilt and a random spin about the tube axis, applied after the flip.
-                at.localRotation = Quaternion.Euler(Mathf.Lerp(-4f, 4f, (float)rand.NextDouble()),
+                arrow.localRotation = Quaternion.Euler(Mathf.Lerp(-4f, 4f, (float)rand.NextDouble()),
                                                     (float)rand.NextDouble() * 360f, 0f) * flip;
                 float depth = 0.03f + (float)rand.NextDouble() * 0.03f;
                 // The tip point is in the arrow root's space, so it is rotated and scaled like the
                 // arrow and then subtracted. This puts the tip at the chosen spot, not the prefab
                 // origin. That spot is 0.03 to 0.06 above the tube floor, because the arrow hangs
                 // from the tube, whose origin is its bottom.
-                at.localPosition = new Vector3(Mathf.Cos(a) * spread, depth, Mathf.Sin(a) * spread)
-                                 - at.localRotation * (cut * scale);
+                arrow.localPosition = new Vector3(Mathf.Cos(a) * spread, depth, Mathf.Sin(a) * spread)
+                                 - arrow.localRotation * (tip * scale);
 
                 foreach (var part in parts)
                 {
                     GameObject partGo = new GameObject("part");
-                    partGo.transform.SetParent(at, false);
+                    partGo.transform.SetParent(arrow, false);
                     // Each part keeps its placement relative to the arrow root, the same space as
                     // the bounds and tip point.
                     Matrix4x4 m = part.Item3;
@@ -359,7 +359,7 @@ namespace ValheimHolster
 
         private static Material[] SampleMaterials(VisEquipment vis)
         {
-            foreach (Renderer r in ((Component)vis).GetComponentsInChildren<Renderer>())
+            foreach (Renderer r in vis.GetComponentsInChildren<Renderer>())
             {
                 if (r != null && r.sharedMaterial != null)
                     return r.sharedMaterials;
@@ -380,8 +380,7 @@ namespace ValheimHolster
 
         private static List<(Mesh, Material[], Matrix4x4)> ArrowParts(int hash)
         {
-            List<(Mesh, Material[], Matrix4x4)> cached;
-            if (_arrowCache.TryGetValue(hash, out cached))
+            if (_arrowCache.TryGetValue(hash, out var cached))
                 return cached;
 
             var parts = new List<(Mesh, Material[], Matrix4x4)>();

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Text;
 using BepInEx;
@@ -56,7 +57,7 @@ namespace ValheimHolster
         private readonly Dictionary<Transform, Quaternion> _rest = new Dictionary<Transform, Quaternion>();
         private readonly HashSet<Transform> _pending = new HashSet<Transform>();
 
-        private bool _preview { get { return _nview == null || !_nview.IsValid(); } }
+        private bool IsPreview { get { return _nview == null || !_nview.IsValid(); } }
 
         private void Awake()
         {
@@ -92,18 +93,17 @@ namespace ValheimHolster
                     {
                         // One line per bone, name|x|y|z|w, in invariant culture. Lines with
                         // another field count or a bad number are skipped.
-                        foreach (string l in File.ReadAllLines(SharedPath))
+                        foreach (string line in File.ReadAllLines(SharedPath))
                         {
-                            string[] p = l.Split('|');
-                            if (p.Length != 5)
+                            string[] fields = line.Split('|');
+                            if (fields.Length != 5)
                                 continue;
-                            var c = System.Globalization.CultureInfo.InvariantCulture;
-                            float x, y, z, w;
-                            if (float.TryParse(p[1], System.Globalization.NumberStyles.Float, c, out x)
-                                && float.TryParse(p[2], System.Globalization.NumberStyles.Float, c, out y)
-                                && float.TryParse(p[3], System.Globalization.NumberStyles.Float, c, out z)
-                                && float.TryParse(p[4], System.Globalization.NumberStyles.Float, c, out w))
-                                _shared[p[0]] = new Quaternion(x, y, z, w);
+                            var invariant = CultureInfo.InvariantCulture;
+                            if (float.TryParse(fields[1], NumberStyles.Float, invariant, out float x)
+                                && float.TryParse(fields[2], NumberStyles.Float, invariant, out float y)
+                                && float.TryParse(fields[3], NumberStyles.Float, invariant, out float z)
+                                && float.TryParse(fields[4], NumberStyles.Float, invariant, out float w))
+                                _shared[fields[0]] = new Quaternion(x, y, z, w);
                         }
                     }
                 }
@@ -120,14 +120,14 @@ namespace ValheimHolster
             try
             {
                 var sb = new StringBuilder();
-                var c = System.Globalization.CultureInfo.InvariantCulture;
+                var invariant = CultureInfo.InvariantCulture;
                 // "R" keeps each float's exact value through a save and reload.
                 foreach (var kv in Shared)
                     sb.Append(kv.Key).Append('|')
-                      .Append(kv.Value.x.ToString("R", c)).Append('|')
-                      .Append(kv.Value.y.ToString("R", c)).Append('|')
-                      .Append(kv.Value.z.ToString("R", c)).Append('|')
-                      .Append(kv.Value.w.ToString("R", c)).AppendLine();
+                      .Append(kv.Value.x.ToString("R", invariant)).Append('|')
+                      .Append(kv.Value.y.ToString("R", invariant)).Append('|')
+                      .Append(kv.Value.z.ToString("R", invariant)).Append('|')
+                      .Append(kv.Value.w.ToString("R", invariant)).AppendLine();
                 Directory.CreateDirectory(Path.GetDirectoryName(SharedPath));
                 File.WriteAllText(SharedPath, sb.ToString());
             }
@@ -145,18 +145,16 @@ namespace ValheimHolster
             if (rp == null || bone == null)
                 return character.rotation;
 
-            Quaternion b;
             // Outside a match only the saved value for the bone name is used. In a match each
             // character measures its own.
-            if (rp._preview && Shared.TryGetValue(bone.name, out b))
-                return bone.rotation * Quaternion.Inverse(b);
+            if (rp.IsPreview && Shared.TryGetValue(bone.name, out Quaternion savedRest))
+                return bone.rotation * Quaternion.Inverse(savedRest);
 
-            Quaternion r;
             // Rest is stored as Inverse(root) * bone. With the bone at rest, bone.rotation = root
             // * rest, so this returns root, the same as the fallback below. A fresh measurement
             // therefore causes no jump.
-            if (rp._rest.TryGetValue(bone, out r))
-                return bone.rotation * Quaternion.Inverse(r);
+            if (rp._rest.TryGetValue(bone, out Quaternion rest))
+                return bone.rotation * Quaternion.Inverse(rest);
 
             // Measured later by LateUpdate, once the character has been calm long enough.
             rp._pending.Add(bone);
@@ -216,17 +214,16 @@ namespace ValheimHolster
                 if (bone == null)
                     continue;
 
-                Quaternion frame = Quaternion.Inverse(root) * bone.rotation;
-                _rest[bone] = frame;
+                Quaternion rest = Quaternion.Inverse(root) * bone.rotation;
+                _rest[bone] = rest;
                 // Só o personagem local, numa partida, grava o valor compartilhado.
-                if (!_preview && _char == Player.m_localPlayer)
+                if (!IsPreview && _char == Player.m_localPlayer)
                 {
-                    Quaternion old;
                     // Written only when new or more than 1° off, so repeat measurements don't
                     // rewrite the file.
-                    if (!Shared.TryGetValue(bone.name, out old) || Quaternion.Angle(old, frame) > 1f)
+                    if (!Shared.TryGetValue(bone.name, out Quaternion old) || Quaternion.Angle(old, rest) > 1f)
                     {
-                        Shared[bone.name] = frame;
+                        Shared[bone.name] = rest;
                         dirty = true;
                     }
                 }
@@ -242,9 +239,9 @@ namespace ValheimHolster
             if (_vis != null)
             {
                 VanillaAccess.RefreshOne(_vis);
-                var hand = GetComponent<ExtraHolsterVisual>();
-                if (hand != null)
-                    hand.ForceRebuild();
+                var extraVisual = GetComponent<ExtraHolsterVisual>();
+                if (extraVisual != null)
+                    extraVisual.ForceRebuild();
             }
         }
     }

@@ -68,7 +68,7 @@ internal static class ReloadTweaks
         }
     }
 
-    private static System.Reflection.FieldInfo _typeField;
+    private static FieldInfo _typeField;
 }
 
 // Run: stamp the window before CheckRun, release it after (via finalizer).

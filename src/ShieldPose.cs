@@ -66,11 +66,11 @@ namespace ValheimHolster
                 if (lo == hi || face <= best) continue;
                 best = face;
                 Quaternion toItem = Quaternion.Inverse(item.rotation) * f.transform.rotation;
-                Vector3 a = Vector3.zero, b = Vector3.zero;
-                a[lo] = 1f;
-                b[hi] = 1f;
-                thin = toItem * a;
-                longest = toItem * b;
+                Vector3 thinLocal = Vector3.zero, longestLocal = Vector3.zero;
+                thinLocal[lo] = 1f;
+                longestLocal[hi] = 1f;
+                thin = toItem * thinLocal;
+                longest = toItem * longestLocal;
             }
             return best > 0f;
         }

@@ -35,8 +35,8 @@ namespace ValheimHolster
             return Make("triangle" + size, size, (x, y) =>
             {
                 // Pixel rows run from the bottom: the apex is at the bottom centre, the base on top.
-                float half = y * 0.5f;
-                return Mathf.Clamp01(half - Mathf.Abs(x - size * 0.5f) + 0.5f);
+                float halfWidth = y * 0.5f;
+                return Mathf.Clamp01(halfWidth - Mathf.Abs(x - size * 0.5f) + 0.5f);
             }, false);
         }
 
@@ -69,13 +69,13 @@ namespace ValheimHolster
             tex.wrapMode = TextureWrapMode.Clamp;
             tex.filterMode = FilterMode.Bilinear;
             var pixels = new Color[size * size];
-            float r = size * 0.5f;
+            float radius = size * 0.5f;
             for (int y = 0; y < size; y++)
                 for (int x = 0; x < size; x++)
                 {
                     float px = x + 0.5f, py = y + 0.5f;
-                    float a = radial ? shape(new Vector2(px - r, py - r).magnitude, r - 1f) : shape(px, py);
-                    pixels[y * size + x] = new Color(1f, 1f, 1f, a);
+                    float alpha = radial ? shape(new Vector2(px - radius, py - radius).magnitude, radius - 1f) : shape(px, py);
+                    pixels[y * size + x] = new Color(1f, 1f, 1f, alpha);
                 }
             tex.SetPixels(pixels);
             tex.Apply();

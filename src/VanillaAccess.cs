@@ -129,11 +129,11 @@ namespace ValheimHolster
         {
             // Both refs are required; resetting only one side would leave the items out of sync.
             if (_currentLeftBackHash == null || _currentRightBackHash == null) return;
-            foreach (IMonoUpdater u in global::VisEquipment.Instances)
+            foreach (IMonoUpdater updater in global::VisEquipment.Instances)
             {
                 // The vis == null test uses Unity's overload and skips destroyed components that
                 // are still listed.
-                if (!(u is global::VisEquipment vis) || vis == null) continue;
+                if (!(updater is global::VisEquipment vis) || vis == null) continue;
                 RefreshOne(vis);
             }
         }
@@ -153,10 +153,10 @@ namespace ValheimHolster
         public static void ShowHandItems(Humanoid h)
         {
             if (_showHandItems == null) return;
-            ParameterInfo[] ps = _showHandItems.GetParameters();
-            object[] args = new object[ps.Length];
-            for (int i = 0; i < ps.Length; i++)
-                args[i] = ps[i].Name == "animation" ? (object)true : (ps[i].ParameterType == typeof(bool) ? (object)false : null);
+            ParameterInfo[] parameters = _showHandItems.GetParameters();
+            object[] args = new object[parameters.Length];
+            for (int i = 0; i < parameters.Length; i++)
+                args[i] = parameters[i].Name == "animation" ? (object)true : (parameters[i].ParameterType == typeof(bool) ? (object)false : null);
             _showHandItems.Invoke(h, args);
         }
 
@@ -185,12 +185,12 @@ namespace ValheimHolster
             {
                 try
                 {
-                    Vector2i bp = (Vector2i)_getButtonPos.Invoke(grid, new object[] { go });
+                    Vector2i buttonPos = (Vector2i)_getButtonPos.Invoke(grid, new object[] { go });
                     // A negative x means the button was not found in the grid.
-                    if (bp.x >= 0)
+                    if (buttonPos.x >= 0)
                     {
-                        ItemDrop.ItemData it = inv.GetItemAt(bp.x, bp.y);
-                        if (it != null) return it;
+                        ItemDrop.ItemData item = inv.GetItemAt(buttonPos.x, buttonPos.y);
+                        if (item != null) return item;
                     }
                 }
                 catch { }
