@@ -717,7 +717,7 @@ namespace ValheimHolster
         {
             return s != null && s.m_skillType == Skills.SkillType.Knives;
         }
-        // ---------- MegaSwap ----------
+        // ---------- empty hands ----------
 
         // Esvazia as duas maos, guardando o que estava nelas.
         public static void EmptyHands(Player p)
